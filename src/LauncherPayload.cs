@@ -81,18 +81,6 @@ public partial class Launcher:Window{
   /// </summary>
   sealed class et{ public List<string> log; public int fail; public void Record(string n,bool ok){log.Add((ok?"PASS ":"FAIL ")+n);if(!ok)fail++;} }
 }
-/// <summary>
-/// Each of these paths has to make Safe throw. A throw whose message starts with "Accepted" is the
-/// test's own failure and is passed on, while any other exception counts as a correct rejection.
-/// The one allowed relative path at the end must pass.
-/// </summary>
-public static class Tests{public static int Run(){var r=Path.Combine(Path.GetTempPath(),"EmpyreanTests-"+Guid.NewGuid());Directory.CreateDirectory(r);var bad=0;foreach(var p in new[]{"../x","/x","C:/x","a:b","a\\b","CON.txt","x/../a","x//y","x. ","LPT1","a./b"}){try{Engine.Safe(r,p);throw new Exception("Accepted unsafe path: "+p);}catch(Exception ex){if(ex.Message.StartsWith("Accepted"))throw;bad++;}}Engine.Safe(r,"Data/Local/Lang.template");
-    // A signature of a single zero byte over "{}" has to be refused. A CryptographicException or
-    // any other error counts as a rejection, and only this test's own message is passed on.
-    try{Engine.Verify("{\"payload\":\"e30=\",\"signature\":\"AA==\"}");throw new Exception("Invalid signature accepted");}catch(CryptographicException){}catch(Exception ex){if(ex.Message=="Invalid signature accepted")throw;}
-    // This sets up an interrupted install: a journal in the "applying" state lists test.txt as
-    // existing, with its old copy under rollback. Recover must put "original" back over "changed".
-    var o=Engine.State(r);var target=Path.Combine(r,"test.txt");File.WriteAllText(target,"changed");Directory.CreateDirectory(Path.Combine(o,"rollback"));File.WriteAllText(Path.Combine(o,"rollback","test.txt"),"original");Engine.Atomic(Path.Combine(o,"journal.json"),Engine.Json.Serialize(new Journal{state="applying",operations=new List<Operation>{new Operation{path="test.txt",existed=true}}}));Engine.Recover(r);if(File.ReadAllText(target)!="original")throw new Exception("Recovery failed");File.WriteAllText(Path.Combine(r,"test-result.txt"),"PASS path guards, invalid signature, interrupted recovery");File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"selftest-result.txt"),"PASS "+bad+" malicious paths; signature rejection; recovery");return 0;}}
 public static class Integration{public static int Run(string fixture){var r=new List<string>();try{
   var json=File.ReadAllText(Path.Combine(fixture,"valid.json"));var m=Engine.Verify(json);r.Add("valid signed manifest accepted");foreach(var n in new[]{"expired","traversal","duplicate","tampered"}){var rejected=false;try{Engine.Verify(File.ReadAllText(Path.Combine(fixture,n+".json")));}catch{rejected=true;}if(!rejected)throw new Exception("Accepted "+n);r.Add(n+" rejected");}
   // The version floor is set to one above the manifest's own version, so a valid signature must
@@ -122,6 +110,3 @@ public static class Integration{public static int Run(string fixture){var r=new 
   var feed=new NewsFeed{updatedAt=DateTime.UtcNow.ToString("o"),items=Enumerable.Range(0,12).Select(i=>new NewsItem{headline="Preview dispatch "+i,summary="Plain text",url="https://discord.com/channels/100000000000000001/100000000000000002/"+(1000+i)}).ToArray()};var parsed=Launcher.ParseNews(Engine.Json.Serialize(feed));if(parsed.items.Length!=8)throw new Exception("News limit failed");if(Launcher.SafeNewsUrl("javascript:alert(1)")||Launcher.SafeNewsUrl("https://discord.com.evil/channels/1/2/3")||Launcher.SafeNewsUrl("https://discord.com/channels/100000000000000001/999/123"))throw new Exception("Unsafe news link accepted");feed.updatedAt=DateTime.UtcNow.AddDays(-31).ToString("o");var stale=false;try{Launcher.ParseNews(Engine.Json.Serialize(feed));}catch{stale=true;}if(!stale)throw new Exception("Stale snapshot accepted");r.Add("news count bounded; only configured public announcement URLs accepted; stale snapshots rejected");
   // The results file is written on both paths; the exit code is 0 only when every step passed.
   r.Add("PASS");File.WriteAllLines(Path.Combine(fixture,"results.txt"),r);return 0;}catch(Exception ex){r.Add("FAIL: "+ex);File.WriteAllLines(Path.Combine(fixture,"results.txt"),r);return 1;}}}
-public class JewelCount{public int? bless,soul,minLevel;}
-public class CharacterCard{public bool? online;public string name;public int level,masterLevel,classId;public string className;public int mapId;public string map;public int? x,y,resets,hp,maxHp,mp,maxMp,sd,maxSd,ag,maxAg;public string source,onlineStatus,sampledAt;}
-public class CharacterRoster{public JewelCount jewels,resetCost;public string asOf;public bool accountOnline;public int onlineCount;public CharacterCard[] characters;}

@@ -1,0 +1,1 @@
+public class DisplayPreference{} public class MuOptionDocument{}
