@@ -118,12 +118,20 @@ public partial class Launcher : Window
         Action Refresh=async delegate{if(RenderOnly){stamp.Text="REVIEW ONLY • SAMPLE DATA";return;}await load();};
         var dashServer=ScreenHit(panel,"",581,707,248,82,Refresh,true);dashServer.ToolTip="Refresh server snapshot";
         // The account screen is closed before the game starts.
-        ScreenHit(panel,"",836,707,248,82,async delegate{if(RenderOnly){stamp.Text="REVIEW ONLY • Game launch is disabled.";return;}CloseAccount();await StartGame();},true);
+        ScreenHit(panel,"",836,707,248,82,async delegate{if(RenderOnly){stamp.Text="REVIEW ONLY • Game launch is disabled.";return;}CloseAccount();Launch();},true);
         Button dashOut=null;dashOut=ScreenHit(panel,"",62,97,66,30,async delegate{if(RenderOnly){accountClient.Username=null;OpenAccount(false);return;}try{await accountClient.Post("/api/logout",new {});CloseAccount();OpenAccount(false);}catch{stamp.Text="Sign-out unavailable. Try again shortly.";}},false);dashOut.ToolTip="Sign out";
         // The first tick fires 1.5 s after the initial load, then the interval becomes 5 s. The
         // timer stops itself once accountPanel no longer matches ownerPanel, so a replaced
         // dashboard does not keep polling; load also returns early while a previous load is still
         // running.
         await load(); var rosterTimer=new DispatcherTimer{Interval=TimeSpan.FromMilliseconds(1500)};rosterTimer.Tick+=async (o,e)=>{var timer=(DispatcherTimer)o;try{if(accountPanel!=ownerPanel)timer.Stop();else{await load();timer.Interval=TimeSpan.FromMilliseconds(5000);}}catch{}};rosterTimer.Start();
+    }
+    // WPF has no SVG decoder: the security code's SVG (a base64 data URI) is drawn to a System.Drawing bitmap by the
+    // Svg package and handed to WPF as PNG. OnLoad reads the stream before it is disposed.
+    private ImageSource Bitmap(string dataUri)
+    {
+        var svg = Svg.SvgDocument.FromSvg<Svg.SvgDocument>(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(dataUri.Substring(dataUri.IndexOf(',') + 1))));
+        using (var drawn = svg.Draw()) using (var png = new System.IO.MemoryStream()) { drawn.Save(png, System.Drawing.Imaging.ImageFormat.Png); png.Position = 0;
+            var image = new System.Windows.Media.Imaging.BitmapImage(); image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad; image.StreamSource = png; image.EndInit(); image.Freeze(); return image; }
     }
 }

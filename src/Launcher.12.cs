@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
@@ -16,6 +16,16 @@ public partial class Launcher : Window {
 
     private sealed partial class cq
     {
+        public Launcher aeu;
+        public int polls;
+        public System.Windows.Window window;
+        public Action layout;
+        public System.Windows.Threading.DispatcherTimer compScan;
+        public Func<GameClient, bool> afj = c => c.InWorld;
+        public Action prefsChanged;
+        public EventHandler display;
+        public Microsoft.Win32.UserPreferenceChangedEventHandler pref;
+
         /// <summary>
         /// Timer tick: every sixth poll, or while no roster is loaded, the roster is reloaded
         /// instead of the live status, so live data is only merged into an existing roster.

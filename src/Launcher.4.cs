@@ -104,7 +104,7 @@ public partial class Launcher : Window
         dashClock.Tick += delegate {
             // This one-second timer redraws only every 15th tick, so about every 15 seconds.
             // Between those, the countdown text stays as last built.
-            if (++tick % 15 == 0) { UpdateClients(); compRelayout(); }
+            if (++tick % 15 == 0) { ScanClients(); compRelayout(); }
         };
 
         compPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
@@ -112,7 +112,7 @@ public partial class Launcher : Window
         compPoll.Tick += delegate {
             // Every 15th poll at 5 seconds is one update check about every 75 seconds. The client
             // scan still runs on every poll.
-            if (++polls % 15 == 0) CheckForUpdate();
+            if (++polls % 15 == 0) Poll(null, EventArgs.Empty);
             ScanClients();
             // A relayout replaces the whole content, so it is skipped while the window is hidden,
             // being dragged, or held on the login or register page. Rebuilding there would end a
@@ -139,13 +139,13 @@ public partial class Launcher : Window
             // A settings change can alter the monitor size or DPI. The window is rebuilt first,
             // then moved back to its corner unless a drag is in progress.
             compRelayout();                       // physical scale may have changed too
-            if (HasSide && !compDragging) RepositionCompanion(w);
+            if (HasSide && !compDragging) DockCompanion(w);
         });
         var pref = new UserPreferenceChangedEventHandler(
             delegate { w.Dispatcher.BeginInvoke(prefsChanged); });
         w.SizeChanged += delegate { SnapCompanion(w); };
         w.Loaded += delegate {
-            StyleCompanion(w); RepositionCompanion(w);
+            StyleCompanion(w); DockCompanion(w);
             compScan.Start();
             // These static SystemEvents handlers would keep the window alive. They are removed in
             // Closed to match each subscription.

@@ -395,21 +395,7 @@ public partial class Launcher : Window
         }
     }
 
-    private async System.Threading.Tasks.Task LoadDashLive()
-    {
-        // A failed session or roster load is ignored so that events still load and the timestamp
-        // is still set. The roster is loaded only when LoadSession returns false.
-        try { if (!this.accountClient.LoadSession()) this.accountClient.LoadRoster(); } catch { }
-        await this.LoadDashEvents();
-        // The stamp is set after loading finishes, so LiveAge counts from the end of the refresh,
-        // not its start.
-        this.dashLiveAt = DateTime.UtcNow;
-        // The page is redrawn only if the user is still on home; other pages pick up the data the
-        // next time they render.
-        if (this.dashPage == "home") { this.dashRender(); }
-    }
-
-    private UIElement StatBar(string label, int? v, int? max, Color col, double height, bool text)
+    private UIElement StatBar(string label, int? v, int? max, Color col, double height, bool text = false)
     {
         Grid rowStack = new Grid();
         rowStack.Margin = new Thickness(0d, 0d, 0d, (double)(text ? 5 : 3));

@@ -309,6 +309,15 @@ public partial class Launcher : Window
     {
         try { return new WindowInteropHelper(w).Handle; } catch { return IntPtr.Zero; }
     }
+    // WPF leaves WS_MINIMIZEBOX off a borderless NoResize window, so the companion's taskbar button
+    // could not minimize or restore it; the box is put back on its HWND once it exists.
+    void StyleCompanion(Window w)
+    {
+        IntPtr hwnd = CompHandle(w);
+        if (hwnd != IntPtr.Zero) SetWindowLong(hwnd, -16, GetWindowLong(hwnd, -16) | 0x00020000);   // GWL_STYLE, WS_MINIMIZEBOX
+    }
+    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int GetWindowLong(IntPtr hwnd, int index);
+    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int SetWindowLong(IntPtr hwnd, int index, int value);
     public void DockCompanion(Window w)
     {
         // compDocking guards against re-entry. Setting Topmost or moving the window can raise

@@ -171,92 +171,6 @@ public partial class Launcher : Window
 
     // ── Dashboard session ──────────────────────────────────────────────────
 
-    async Task RestoreCompanionSession()
-    {
-        var s = CompanionSession.Load();
-        // A loaded session without its file on disk is treated as nothing stored, so a session
-        // cleared elsewhere is never revived from memory.
-        if (s == null || !File.Exists(CompanionSession.FilePath)) { return; } // nothing stored
-        // The local expiry is only a hint. A rotate is tried once first, because a session that is
-        // past its local expiry may still refresh on the server.
-        if (s.expiresAt <= DateTimeOffset.UtcNow)
-        {
-            // Expired locally: try rotate once (dead sessions may still refresh), else forget the session.
-            if (await compApi.TryRotate()) { await RefreshCompanionAccount(false); return; }
-            CompanionSession.Clear();
-            compApi.Token = null;
-            if (dashPage == "account") { compRelayout(); }
-            return;
-        }
-        // Looks live: render the signed-in shell immediately (the account really has a token), then
-        // confirm with /auth/me off the UI thread. Any terminal outcome logs out: a dead token now
-        // behaves exactly like one that died mid-session (SessionExpired).
-        compApi.Token = s.token;
-        var me = await CompanionApi.GetMe();
-        // Compares against the token set just before the await: if a sign-out or another sign-in
-        // replaced it while /auth/me was in flight, this response belongs to a dead session and
-        // must not touch the shown account.
-        if (compApi.Token != s.token) { return; } // the user signed out / back in while we waited
-        // Only a clean reply updates the stored session and shown data. A network failure keeps
-        // the token as it is, and any other error ends the session the same way a token that died
-        // mid-session would.
-        switch (me.Err)
-        {
-            case null:
-                s.account = me.Value.account;
-                // Saving is best-effort: a failed write must not block showing the account that
-                // /auth/me just confirmed.
-                try { CompanionSession.Save(s); } catch { }
-                compMeAt = DateTime.UtcNow;
-                compApi.Account = me.Value.account;
-                compWarehouse = me.Value.wh;
-                dashRoster = me.Value.roster;
-                compRelayout();
-                break;
-            case CompanionApi.ApiError.Network:
-                // Signed in (as far as we know); data fetches alone will show the stale note.
-                compMeAt = DateTime.UtcNow;
-                break;
-            default:
-                SessionExpired();
-                break;
-        }
-    }
-
-    async Task RefreshCompanionAccount(bool withWarehouse)
-    {
-        var me = await CompanionApi.GetMe();
-        // With no token left, the user signed out while the request ran. ApplyMe returning true
-        // means a token is still being held, so the session died in flight and is ended here.
-        if (compApi.Token == null)
-        {
-            // Signed out: apply it; if we ended up holding a token, the session died in flight.
-            if (DashSession.ApplyMe(ref dashRoster, ref compWarehouse, me.Value, me.Err)) { SessionExpired(); }
-            return;
-        }
-        switch (me.Err)
-        {
-            case null:
-            // Network failures share the success path so the last roster and warehouse stay on
-            // screen. compMeAt moves only on a real success, which keeps the "Updated … s ago" age
-            // honest.
-            case CompanionApi.ApiError.Network:
-                if (me.Err == null) { compMeAt = DateTime.UtcNow; }
-                DashSession.ApplyMe(ref dashRoster, ref compWarehouse, me.Value, me.Err);
-                break;
-            // Only Unauthorized ends the session. It returns before compRelayout because
-            // SessionExpired lays out by itself when the account page is showing.
-            case CompanionApi.ApiError.Unauthorized:
-                SessionExpired(); // token genuinely rejected — end the session
-                return;
-            default:
-                // Transient (502 / busy / slow / limited): keep the token, keep the last data.
-                DashSession.ApplyMe(ref dashRoster, ref compWarehouse, me.Value, me.Err);
-                break;
-        }
-        compRelayout();
-    }
-
     void SessionExpired()
     {
         CompanionSession.Clear();
@@ -286,47 +200,21 @@ public partial class Launcher : Window
         try { companion.Activate(); } catch { }
     }
 
-    async void CompanionLogout()
-    {
-        // The token is captured before it is cleared, because the deferred server logout still
-        // needs it.
-        var tok = compApi.Token;
-        // Clear local state first; the server-side logout below is best-effort.
-        CompanionSession.Clear(); // signed out here = the file is gone, never half-updated
-        compApi.Token = null;
-        dashRoster = null; compWarehouse = null; dashRosterNote = null;
-        compAccountTab = "heroes"; compAuthError = null;
-        compRelayout();
-        if (tok != null)
-        {
-            // Best-effort and deferred: if the server hasn't seen this yet, the token dies on its
-            // own at the session TTL anyway — the user is already signed out.
-            await Task.Delay(1500);
-            try { await CompanionApi.Post("/auth/logout", "{}", 0, tok); } catch { }
-        }
-    }
-
     System.Windows.UIElement LoginPage()
     {
-        var p = new StackPanel { Margin = new System.Windows.Thickness(4, 18, 4, 0) };
+        var f = new ei { ako = this };
+        var p = f.p = new StackPanel { Margin = new System.Windows.Thickness(4, 18, 4, 0) };
         p.Children.Add(DT(Spaced("SIGN IN"), 12, DTeal, true));
         var lead = DT("Your heroes, Jewel Bank and warehouse in one place. Use your game account.", 10.5, DMut);
         lead.TextWrapping = TextWrapping.Wrap; lead.TextTrimming = TextTrimming.None; lead.Margin = new System.Windows.Thickness(0, 4, 0, 12);
         p.Children.Add(lead);
-        Func<string, Control, Control> field = (label, ctrl) =>
-        {
-            p.Children.Add(DT(label, 9.5, DMut, true));
-            var bd = new System.Windows.Controls.Border { CornerRadius = new System.Windows.CornerRadius(9), Background = B(System.Windows.Media.Color.FromRgb(17, 20, 52), 180), BorderThickness = new System.Windows.Thickness(1), BorderBrush = B(System.Windows.Media.Color.FromRgb(118, 126, 216), 95), Padding = new System.Windows.Thickness(9, 5, 9, 6), Margin = new System.Windows.Thickness(0, 3, 0, 10), Child = ctrl };
-            p.Children.Add(bd);
-            return ctrl;
-        };
         // MaxLength caps input at 10 characters for the account and 20 for the password.
-        var user = (TextBox)field("GAME ACCOUNT", new TextBox { MaxLength = 10 });
-        var pass = (PasswordBox)field("PASSWORD", new PasswordBox { MaxLength = 20 });
-        var error = DT(compAuthError ?? "", 11, System.Windows.Media.Color.FromRgb(255, 150, 165));
+        var user = f.user = (TextBox)f.AddField("GAME ACCOUNT", new TextBox { MaxLength = 10 });
+        var pass = f.pass = (PasswordBox)f.AddField("PASSWORD", new PasswordBox { MaxLength = 20 });
+        var error = f.error = DT(compAuthError ?? "", 11, System.Windows.Media.Color.FromRgb(255, 150, 165));
         error.TextWrapping = TextWrapping.Wrap; error.TextTrimming = TextTrimming.None; error.Margin = new System.Windows.Thickness(0, 0, 0, 8);
         p.Children.Add(error);
-        var submit = Gem("SIGN IN", true, "Sign in");
+        var submit = f.submit = Gem("SIGN IN", true, "Sign in");
         submit.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         p.Children.Add(submit);
         var reg = DT("New here? Create an account on the website", 11, DTeal);
@@ -336,76 +224,10 @@ public partial class Launcher : Window
         var note = DT("Your password is never stored. The companion keeps only a sign-in token (7 days), encrypted for your Windows user.", 9, DMut);
         note.TextWrapping = TextWrapping.Wrap; note.TextTrimming = TextTrimming.None; note.TextAlignment = TextAlignment.Center; note.Margin = new System.Windows.Thickness(10, 12, 10, 0);
         p.Children.Add(note);
-        Func<Task> go = async () =>
-        {
-            var account = user.Text.Trim();
-            var password = pass.Password;
-            submit.IsEnabled = false; error.Text = "";
-            try
-            {
-                var ok = await compApi.Login(account, password);
-                if (ok == null)
-                {
-                    // The password box is cleared and focused on failure so the user can retype it
-                    // right away, and the button is re-enabled for the next try.
-                    error.Text = compApi.LastError ?? "Sign-in failed. Check your account and password."; pass.Password = ""; pass.Focus(); submit.IsEnabled = true;
-                    return;
-                }
-                // Persisted right after Login succeeds, before the race check, so the new token is
-                // stored even if the page state ends up unchanged.
-                PersistCompanionSession(); // signed in: remembered for a week
-                // Another account may have replaced this one mid-request — never overwrite the shown
-                // account's state with its response.
-                if (compApi.Token != ok) { submit.IsEnabled = true; return; }
-                // The password is cleared once sign-in succeeds so it does not stay in the box.
-                pass.Password = ""; // never keep the password live in memory once signed in
-                compAuthError = null;
-                dashRosterNote = null;
-                compMeAt = DateTime.UtcNow;
-                compAccountTab = "heroes";
-                var me = await CompanionApi.GetMe();
-                // Same race check after the second await, since /auth/me can return after the user
-                // has already moved on.
-                if (compApi.Token != ok) { submit.IsEnabled = true; return; } // raced a sign-out/in
-                switch (me.Err)
-                {
-                    case null:
-                        PersistCompanionSession(); // /auth/me may have confirmed the account name
-                        dashRoster = me.Value.roster;
-                        compWarehouse = me.Value.wh;
-                        submit.IsEnabled = true;
-                        dashPage = "account";
-                        break;
-                    // Any /auth/me failure still opens the account page, with empty data and an
-                    // error note, so a signed-in user is never stuck on the login form.
-                    default:
-                        // Signed in, but the follow-up data fetch failed: show the signed-in account
-                        // with an empty state and a note, never a dead end.
-                        dashRoster = null; compWarehouse = null;
-                        dashRosterNote = CompanionApi.ErrMessage(me.Err);
-                        submit.IsEnabled = true;
-                        dashPage = "account";
-                        break;
-                }
-                compRelayout();
-            }
-            catch
-            {
-                // Shows the failure only when no sign-in took hold; if a token exists, the
-                // exception came after a successful login and the signed-in state stands.
-                if (compApi.Token == null)
-                {
-                    compAuthError = "Sign-in failed to start. Please try again.";
-                    submit.IsEnabled = true;
-                    compRelayout();
-                }
-            }
-        };
-        submit.Click += async (o, e) => await go();
-        // Enter is marked handled so the key press is not processed again after the sign-in
-        // starts.
-        pass.KeyDown += async (o, e) => { if (e.Key == System.Windows.Input.Key.Enter) { e.Handled = true; await go(); } };
-        user.Loaded += (o, e) => user.Focus();
+        f.go = f.Submit;
+        submit.Click += f.SubmitClick;
+        pass.KeyDown += f.SubmitKey;
+        user.Loaded += f.FocusUser;
         return p;
     }
 
@@ -426,7 +248,7 @@ public partial class Launcher : Window
             Padding = new System.Windows.Thickness(10, 3, 10, 3), Cursor = System.Windows.Input.Cursors.Hand,
             Child = DT("LOG OUT", 10, DTxt), ToolTip = "Sign out of this companion",
         };
-        sign.MouseLeftButtonUp += (o, e) => CompanionLogout();
+        sign.MouseLeftButtonUp += (o, e) => CompanionSignOut();
         System.Windows.Automation.AutomationProperties.SetName(sign, "Log out");
         System.Windows.Controls.DockPanel.SetDock(sign, System.Windows.Controls.Dock.Right);
         bar.Children.Add(sign);
@@ -443,6 +265,7 @@ public partial class Launcher : Window
         var tabs = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new System.Windows.Thickness(0, 0, 0, 10) };
         System.Windows.Controls.DockPanel.SetDock(tabs, System.Windows.Controls.Dock.Top);
         dock.Children.Add(tabs);
+        var tabOwner = new em { owner = this, layout = layout };
         foreach (var key in new[] { "heroes", "jewels", "warehouse" })
         {
             var on = compAccountTab == key;
@@ -456,9 +279,7 @@ public partial class Launcher : Window
                 Background = on ? B(System.Windows.Media.Color.FromRgb(20, 60, 72), 170) : B(System.Windows.Media.Color.FromRgb(16, 20, 52), 140),
                 Child = pill, Cursor = System.Windows.Input.Cursors.Hand,
             };
-            // Rebuilds the layout only when the tab actually changes, so clicking the active tab
-            // does nothing.
-            segment.MouseLeftButtonUp += (o, e) => { if (compAccountTab != key) { compAccountTab = key; layout(); } };
+            segment.MouseLeftButtonUp += new en { outer = tabOwner, key = key }.OnTabClick;
             System.Windows.Automation.AutomationProperties.SetName(segment, key);
             tabs.Children.Add(segment);
         }

@@ -60,7 +60,7 @@ public partial class Launcher:Window {
      Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(CapturePreviews));     return;
     }
     StartFrameWatch();
-    News();
+    Dash();
     await Check(false,Launcher.PlayAfterUpdate);
     // The launcher snapshot is taken only after the update check finishes, so it shows the final
     // status.
@@ -77,11 +77,10 @@ public partial class Launcher:Window {
  /// Polling stops while not ready, busy or the game is running; a newer signed release triggers a
  /// full check, and any failure waits for the next tick.
  /// </summary>
- async void Poll(object o,EventArgs e){if(RenderOnly)return;await News();if(!ready||busy||Engine.Running(root))return;try{var raw=await Engine.Http.GetStringAsync("https://updates.example/launcher/release.json");var h=Engine.VerifyHead(raw,Engine.Version(root));if(h.version>Engine.Version(root))await Check(false,false);}catch{}}
- async Task Dash(){await LoadChronicle();try{var d=Engine.Json.Deserialize<Dictionary<string,object>>(await Engine.Http.GetStringAsync("https://updates.example/api/status"));realm.Text=Convert.ToBoolean(d["online"])?"● REALMS ONLINE":"● STARTING";}catch{realm.Text="● STATUS UNAVAILABLE";}}
+ async void Poll(object o,EventArgs e){if(RenderOnly)return;await Dash();if(!ready||busy||Engine.Running(root))return;try{var raw=await Engine.Http.GetStringAsync("https://updates.example/launcher/release.json");var h=Engine.VerifyHead(raw,Engine.Version(root));if(h.version>Engine.Version(root))await Check(false,false);}catch{}}
+ async Task Dash(){await JoinNews();try{var d=Engine.Json.Deserialize<Dictionary<string,object>>(await Engine.Http.GetStringAsync("https://updates.example/api/status"));realm.Text=Convert.ToBoolean(d["online"])?"● REALMS ONLINE":"● STARTING";}catch{realm.Text="● STATUS UNAVAILABLE";}}
  #endregion
  #region Launch
- async void Launch(){await StartGame();}
  /// <summary>
  /// Each screen is opened and laid out before its capture, and username and progress are put back
  /// afterward; the application shuts down at the end.

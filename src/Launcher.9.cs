@@ -60,7 +60,7 @@ public partial class Launcher : Window
                 if (!repair)
                 {
                     Set("Connecting to Empyrean", 0);
-                    Head head = Engine.VerifyHead(
+                    ReleaseHead head = Engine.VerifyHead(
                         await Engine.Http.GetStringAsync("https://updates.example/launcher/release.json"),
                         Engine.Version(root));
 
@@ -69,14 +69,14 @@ public partial class Launcher : Window
                     if (head.version == Engine.Version(root))
                     {
                         Set("Checking installed files", 0);
-                        bool upToDate = await Task.Run(() => Verified(head));
+                        bool upToDate = await Task.Run(() => Engine.CachedInstallReady(root, head));
                         // Cancellation is checked after the background file check, so a cancel
                         // pressed during that check still ends in the cancelled message instead of
                         // READY.
                         cancelSource.Token.ThrowIfCancellationRequested();
                         if (upToDate)
                         {
-                            await PrepareRequiredFont();
+                            await EnsureGameFont();
                             ready = true;
                             Set("READY TO PLAY", 1);
                             return;
@@ -149,7 +149,7 @@ public partial class Launcher : Window
                 Engine.Atomic(Path.Combine(Engine.State(root), "installed.json"), raw);
                 Engine.Atomic(Path.Combine(Engine.State(root), "version"),
                     manifest.version.ToString());
-                await PrepareRequiredFont();
+                await EnsureGameFont();
                 ready = true;
                 Set("CLIENT READY", 1);
                 return;
@@ -205,6 +205,39 @@ public partial class Launcher : Window
         }
     }
 
+    /// <summary>
+    /// Plans the update for a verified catalog: the files whose content differs from the install.
+    /// Runs off the UI thread; progress goes to the status line.
+    /// </summary>
+    private List<Payload> Changes(string raw)
+    {
+        return Engine.Prepare(root, raw, cancelSource.Token, Set).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// User-owned files that a catalog's removals never touch: the game's option file, the sound
+    /// options and the launcher's own state folder.
+    /// </summary>
+    private bool Protected(string path)
+    {
+        string p = (path ?? "").Replace('\\', '/');
+        return p.Equals("LauncherOption.if", StringComparison.OrdinalIgnoreCase)
+            || p.Equals("Data/Sound/Option.ini", StringComparison.OrdinalIgnoreCase)
+            || p.StartsWith(".empyrean/", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Keeps a copy of the file beside it (".bak") before it can be overwritten; a missing file
+    /// leaves the previous copy alone.
+    /// </summary>
+    private void JsonBackup(string path)
+    {
+        if (File.Exists(path))
+        {
+            File.Copy(path, path + ".bak", true);
+        }
+    }
+
     private async System.Threading.Tasks.Task JoinNews()
     {
         if (loadingNews)
@@ -246,317 +279,6 @@ public partial class Launcher : Window
         {
             loadingNews = false;
             ShowNewsLine();
-        }
-    }
-
-    /// <summary>
-    /// Builds the sign-in or registration panel and returns the task that loads the first security
-    /// image.
-    /// </summary>
-    private System.Threading.Tasks.Task OpenAccountCore(bool register)
-    {
-        EnsureSignedIn();
-
-        Border panel = new Border();
-        panel.Style = (Style)FindResource("ModalFrame");
-
-        StackPanel content = new StackPanel();
-        panel.Child = content;
-
-        TextBlock title = new TextBlock();
-        title.Text = register ? "EMPYREAN ACCESS" : "GATE CONTROL";
-        title.Style = (Style)FindResource("WindowTitle");
-        content.Children.Add(title);
-
-        TextBlock subtitle = new TextBlock();
-        subtitle.Text = "ENTER THE REALM";
-        subtitle.Style = (Style)FindResource("Subtitle");
-        content.Children.Add(subtitle);
-
-        TextBlock divider = new TextBlock();
-        divider.Text = "◆  ◆  ◆";
-        divider.Style = (Style)FindResource("TopBadge");
-        content.Children.Add(divider);
-        content.Children.Add(new Border { Height = 10 });
-
-        TextBox user = new TextBox();
-        // Registration shows more fields, so it uses the narrower 150 width; sign-in uses 190.
-        int field = register ? 150 : 190;
-        Panel.SetZIndex(user, 111);
-        user.Style = (Style)FindResource("Field");
-        user.Width = field;
-        user.Height = 36;
-        user.VerticalContentAlignment = VerticalAlignment.Center;
-        content.Children.Add(user);
-
-        PasswordBox pass = new PasswordBox();
-        Panel.SetZIndex(pass, 111);
-        pass.Style = (Style)FindResource("Field");
-        pass.Width = field;
-        pass.Height = 36;
-        pass.VerticalContentAlignment = VerticalAlignment.Center;
-        content.Children.Add(pass);
-
-        TextBox mail = new TextBox();
-        Panel.SetZIndex(mail, 111);
-        mail.Style = (Style)FindResource("Field");
-        mail.Width = field;
-        mail.Height = 36;
-        mail.VerticalContentAlignment = VerticalAlignment.Center;
-        content.Children.Add(mail);
-
-        PasswordBox confirm = new PasswordBox();
-        Panel.SetZIndex(confirm, 111);
-        confirm.Style = (Style)FindResource("Field");
-        confirm.Width = field;
-        confirm.Height = 36;
-        confirm.VerticalContentAlignment = VerticalAlignment.Center;
-        content.Children.Add(confirm);
-
-        TextBox answer = new TextBox();
-        Panel.SetZIndex(answer, 111);
-        answer.Style = (Style)FindResource("Field");
-        answer.Width = field;
-        answer.Height = 36;
-        answer.VerticalContentAlignment = VerticalAlignment.Center;
-        content.Children.Add(answer);
-
-        StackPanel recovery = new StackPanel();
-        recovery.Width = field;
-        recovery.Height = 120;
-        recovery.Orientation = Orientation.Horizontal;
-        content.Children.Add(recovery);
-
-        Border canvas = new Border();
-        Panel.SetZIndex(canvas, 110);
-        canvas.Background = (Brush)FindResource("ImagePanel");
-        canvas.BorderBrush = (Brush)FindResource("GoldBorder");
-        canvas.BorderThickness = new Thickness(1.5);
-        canvas.CornerRadius = new CornerRadius(14);
-        canvas.Width = 170;
-        canvas.Height = 92;
-        recovery.Children.Add(canvas);
-
-        Image picture = new Image();
-        picture.Stretch = Stretch.Uniform;
-        picture.Margin = new Thickness(8);
-        canvas.Child = picture;
-
-        Button refresh = new Button();
-        Panel.SetZIndex(refresh, 112);
-        refresh.Style = (Style)FindResource("Text");
-        refresh.Content = "↻";
-        refresh.Margin = new Thickness(8, 0, 0, 52);
-        refresh.Width = 35;
-        refresh.Height = 28;
-        recovery.Children.Add(refresh);
-
-        Button toggle = new Button();
-        Panel.SetZIndex(toggle, 112);
-        toggle.Style = (Style)FindResource("Link");
-        toggle.Height = 18;
-        toggle.VerticalContentAlignment = VerticalAlignment.Center;
-        content.Children.Add(toggle);
-
-        TextBlock error = new TextBlock();
-        Panel.SetZIndex(error, 112);
-        error.Foreground = (Brush)FindResource("Danger");
-        error.TextWrapping = TextWrapping.Wrap;
-        error.FontSize = 12;
-        content.Children.Add(error);
-
-        Button submit = new Button();
-        Panel.SetZIndex(submit, 112);
-        submit.Content = register ? "Open Empyrean Access" : "Enter Realm";
-        submit.Style = (Style)FindResource("GoldButton");
-        submit.Width = field;
-        submit.Height = 40;
-        content.Children.Add(submit);
-
-        string codeId = null;
-        DateTime until = DateTime.MinValue;
-        bool loading = false;
-
-        // Fetches a security image. A request already in flight makes later calls return at once.
-        // Submit stays disabled until a valid code id is held.
-        Func<Task> getCode = async delegate()
-        {
-            if (loading)
-            {
-                return;
-            }
-
-            loading = true;
-            answer.Clear();
-            submit.IsEnabled = false;
-            if (refresh != null)
-            {
-                refresh.IsEnabled = false;
-            }
-
-            try
-            {
-                if (RenderOnly)
-                {
-                    using (Stream rendered = Assembly.GetExecutingAssembly()
-                        .GetManifestResourceStream("GatePreview"))
-                    {
-                        BitmapImage bitmap = new BitmapImage();
-                        bitmap.BeginInit();
-                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                        bitmap.StreamSource = rendered;
-                        bitmap.EndInit();
-                        picture.Source = bitmap;
-                    }
-
-                    codeId = "preview";
-                    until = DateTime.UtcNow.AddMinutes(2);
-                }
-                else
-                {
-                    Dictionary<string, object> challenge =
-                        await accountClient.Challenge(register);
-                    // The panel may have been closed or replaced during the request; a stale
-                    // response is dropped so it never fills a newer panel.
-                    if (accountPanel != panel)
-                    {
-                        return;
-                    }
-
-                    codeId = Convert.ToString(challenge["id"]);
-                    // Only an id of exactly 48 lowercase hex characters is accepted.
-                    if (!Regex.IsMatch(codeId, "^[a-f0-9]{48}$"))
-                    {
-                        throw new Exception("Invalid security response");
-                    }
-
-                    byte[] imageBytes = Convert.FromBase64String(
-                        Convert.ToString(challenge["image"]));
-                    // Images over 36000 decoded bytes are refused before decoding.
-                    if (imageBytes.Length > 36000)
-                    {
-                        throw new Exception("Invalid image");
-                    }
-
-                    using (MemoryStream source = new MemoryStream(imageBytes))
-                    {
-                        BitmapImage bitmap = new BitmapImage();
-                        bitmap.BeginInit();
-                        // OnLoad decodes the image fully inside the using block, so disposing the
-                        // stream afterwards leaves the bitmap usable.
-                        bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                        bitmap.StreamSource = source;
-                        bitmap.EndInit();
-                        picture.Source = bitmap;
-                    }
-
-                    // The server's lifetime is capped at 120 seconds; for example, expiresIn 300
-                    // gives 2 minutes.
-                    until = DateTime.UtcNow.AddSeconds(Math.Min(120,
-                        Convert.ToInt32(challenge["expiresIn"])));
-                }
-            }
-            catch
-            {
-                codeId = null;
-                error.Text = "Security service unavailable. Select refresh to retry.";
-            }
-            finally
-            {
-                loading = false;
-                submit.IsEnabled = codeId != null;
-                if (refresh != null)
-                {
-                    refresh.IsEnabled = true;
-                }
-            }
-        };
-
-        Action flip = delegate
-        {
-            if (!accountBusy)
-            {
-                // Clears the stored username before switching between sign-in and registration.
-                accountClient.Username = null;
-                OpenAccount(!register);
-            }
-        };
-        toggle.Content = register ? "I already have an account" : "Create free Empyrean Access";
-        toggle.Click += delegate { flip(); };
-
-        Action reload = async delegate { await getCode.Invoke(); };
-        refresh.Click += delegate { reload(); };
-
-        submit.Click += async delegate(object sender, RoutedEventArgs e)
-        {
-            if (accountBusy || loading || codeId == null)
-            {
-                return;
-            }
-
-            // An expired code is discarded locally instead of being sent, and the user must
-            // refresh for a new one.
-            if (DateTime.UtcNow > until)
-            {
-                codeId = null;
-                error.Text = "Security code expired. Please refresh it.";
-                submit.IsEnabled = false;
-                return;
-            }
-
-            await RunAccount(delegate() {
-                return (register ? accountClient.Register(user.Text, pass.Password,
-                    mail.Text, confirm.Password, answer.Text, codeId) :
-                    accountClient.Login(user.Text, pass.Password, answer.Text,
-                    codeId)).ContinueWith(delegate { });
-            }, error);
-            // Each code is used for only one attempt; after any outcome a new image must be
-            // loaded.
-            codeId = null;
-        };
-
-        KeyEventHandler handle = delegate(object sender, KeyEventArgs keyEvent) {
-            if (keyEvent.Key == Key.Escape && !accountBusy)
-            {
-                CloseAccount();
-            }
-
-            // Return goes through submit only when it is enabled, so the same guards as a click
-            // apply.
-            if (keyEvent.Key == Key.Return && submit.IsEnabled)
-            {
-                submit.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                keyEvent.Handled = true;
-            }
-        };
-        panel.PreviewKeyDown += handle;
-
-        accountPanel = panel;
-        ((Panel)Content).Children.Add(panel);
-
-        return getCode.Invoke();
-    }
-
-    /// <summary>
-    /// Guards against nested opens, such as a fast repeated toggle, while the previous panel's
-    /// first image is still loading.
-    /// </summary>
-    private async void OpenAccount(bool register)
-    {
-        if (accountOpening)
-        {
-            return;
-        }
-
-        accountOpening = true;
-
-        try
-        {
-            await OpenAccountCore(register);
-        }
-        finally
-        {
-            accountOpening = false;
         }
     }
 }

@@ -383,7 +383,7 @@ public partial class Launcher : Window
         ScreenHit(target, "MINIMIZE", 1312, 145, 46, 48, delegate { WindowState = WindowState.Minimized; });
         ScreenHit(target, "CLOSE", 1364, 145, 48, 48, delegate { Close(); });
     }
-    private Control PlaceInput(Canvas target, Control input, string label, double x, double y, double w, double h, bool icon)
+    private Control PlaceInput(Canvas target, Control input, string label, double x, double y, double w, double h, bool icon = true)
     {
         input.Width = w; input.Height = h; input.FontSize = 23;
         input.FontFamily = new FontFamily("Georgia");
@@ -400,74 +400,5 @@ public partial class Launcher : Window
             "<ScrollViewer Name='PART_ContentHost' Margin='{TemplateBinding Padding}'/></Grid><ControlTemplate.Triggers><Trigger Property='IsKeyboardFocusWithin' Value='True'><Setter TargetName='Focus' Property='Stroke' Value='#a9fbe8'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
         Canvas.SetLeft(input, x); Canvas.SetTop(input, y); target.Children.Add(input);
         return input;
-    }
-
-    private void OpenRoster(Canvas target, Border panel)
-    {
-        ScreenFooter(target, false, true);
-        TextBlock stamp = ScreenText(target, "", 1000, 225, 438, 14, Brushes.LightSteelBlue, true);
-        Canvas labels = new Canvas();
-        target.Children.Add(labels);
-
-        Canvas pager = new Canvas { Visibility = Visibility.Collapsed };
-        target.Children.Add(pager);
-        int page = 0;
-
-        const int rows = 9;
-        CharacterRoster snapshot = null;
-        bool loading = false;
-        Action draw = null;
-        Func<Task> load = null;
-        // REFRESH and the timer both check the loading flag, so only one load runs at a time.
-        ScreenHit(target, "REFRESH", 413, 687, 223, 49, delegate { if (!loading) load(); }, true);
-        ScreenHit(target, "PLAY", 650, 673, 370, 77, delegate {
-            var characters = snapshot == null ? new CharacterCard[0] : snapshot.characters;
-            // The selected character is the first on the current page, clamped to the last one;
-            // with 9 rows, page 1 and 5 characters, index 4 is used. An empty roster plays with an
-            // empty name.
-            CharacterCard current = characters.Length == 0 ? null : characters[Math.Min(page * rows, characters.Length - 1)];
-            if (RenderOnly)
-            {
-                MessageBox.Show(this, "Entering character " + (current == null ? "" : current.name) + " is disabled in this unpublished visual-review build.", "EmpyreanMU review");
-                return;
-            }
-            string warning;
-            LauncherResult result = accountClient.Play(current == null ? "" : current.name, out warning);
-            // The window closes whatever Play returns; the game starts only on
-            // LauncherResult.Start.
-            Close();
-            if (result == LauncherResult.Start)
-                Launch(Cache != null && Cache.Report().Open ? Cache.Report().Version : Versions.Target.ToString());
-        }, true);
-        // Sign out is ignored while an account operation is busy.
-        ScreenHit(target, "SIGN OUT", 1040, 687, 224, 49, delegate { if (!accountBusy) { CloseAccount(); accountClient.SignOut(); } }, true);
-
-        if (RenderOnly)
-        {
-            snapshot = new CharacterRoster { characters = new CharacterCard[] {
-                new CharacterCard { name = "Aether", level = 400, masterLevel = 600, className = "Blade Master", map = "Lorencia", source = "live", onlineStatus = "online", x = 119, y = 111 },
-                new CharacterCard { name = "Lyra", level = 400, masterLevel = 420, className = "High Elf", map = "Noria", source = "saved", onlineStatus = "offline", x = 172, y = 104 },
-                new CharacterCard { name = "Orion", level = 400, masterLevel = 510, className = "Grand Master", map = "Kanturu Ruins", source = "saved", onlineStatus = "offline", x = 87, y = 65 }
-            } };
-            stamp.Text = "NATIVE REVIEW • SAMPLE CHARACTERS";
-            draw();
-        }
-        else
-        {
-            load();
-            // The roster is loaded once at once, then polled every five seconds. The timer is
-            // stored in rosterTimer so CloseAccount can stop it.
-            rosterTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
-            rosterTimer.Tick += delegate { if (!loading) load(); };
-            rosterTimer.Start();
-        }
-        ScreenText(pager, "‹", 1086, 248, 40, 23, Brushes.White, true).IsHitTestVisible = false;
-        ScreenText(pager, "›", 1350, 248, 40, 23, Brushes.White, true).IsHitTestVisible = false;
-        ScreenHit(pager, "PREVIOUS CHARACTERS", 1086, 248, 40, 30, delegate { page--; draw(); });
-        ScreenHit(pager, "NEXT CHARACTERS", 1350, 248, 40, 30, delegate { page++; draw(); });
-        ScreenHit(target, "MINIMIZE", 1450, 193, 36, 32, delegate { WindowState = WindowState.Minimized; });
-        ScreenText(target, "−", 1450, 190, 36, 25, Brushes.White, true).IsHitTestVisible = false;
-        ScreenHit(target, "CLOSE", 1490, 193, 36, 32, delegate { Close(); });
-        ScreenText(target, "×", 1490, 190, 36, 25, Brushes.White, true).IsHitTestVisible = false;
     }
 }

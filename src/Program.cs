@@ -168,7 +168,7 @@ public partial class Launcher : Window
             WindowState = WindowState.Minimized;
         });
         Hotspot(canvas, "CLOSE", 1362, 150, 60, 52, delegate { Close(); });
-        play = Hotspot(canvas, "PLAY", 951, 449, 397, 88, async delegate { await PlayAsync(); });
+        play = Hotspot(canvas, "PLAY", 951, 449, 397, 88, async delegate { await Play(); });
         BuildAccountSelector();
         Hotspot(canvas, "JOIN DISCORD", 1004, 558, 285, 49, delegate { Engine.Link("/community"); });
         newsLink = Hotspot(canvas, "LATEST DISCORD NEWS", 328, 653, 800, 49, OpenChronicle);
@@ -185,7 +185,7 @@ public partial class Launcher : Window
         // from 0 to 1.
         progress.Template = (ControlTemplate)XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='ProgressBar'><Grid ClipToBounds='True'><Border x:Name='PART_Track' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'><Border x:Name='PART_Indicator' HorizontalAlignment='Left' CornerRadius='4'><Border.Background><LinearGradientBrush StartPoint='0,0' EndPoint='1,0'><GradientStop Color='#718ddd' Offset='0'/><GradientStop Color='#30dcd9' Offset='.5'/><GradientStop Color='#c9fff4' Offset='1'/></LinearGradientBrush></Border.Background></Border></Border></Grid></ControlTemplate>");
         canvas.Children.Add(progress); Canvas.SetLeft(progress, 402); Canvas.SetTop(progress, 732);
-        Hotspot(canvas, "REPAIR", 835, 711, 122, 48, async delegate { await RepairAsync(); });
+        Hotspot(canvas, "REPAIR", 835, 711, 122, 48, async delegate { await Check(true, false); });
         Hotspot(canvas, "SETTINGS", 978, 711, 143, 48, Settings);
         // Companion moved to its spine position (1046,613): a right-edge button
         // in the website's command stack, with Cancel taking this post-update spot.
@@ -217,10 +217,10 @@ public partial class Launcher : Window
         };
         // The first update check waits for Loaded so the canvas texts it writes to already exist
         // on screen.
-        Loaded += async delegate { await CheckAsync(true); };
+        Loaded += OnLoaded;
         // The periodic check is skipped while an update runs (busy) or once one has finished
         // (ready), so checks never overlap and a completed update is not re-run.
-        timer = new DispatcherTimer{Interval=TimeSpan.FromMinutes(2)}; timer.Tick += async delegate { if (!busy && !ready) await CheckAsync(true); }; timer.Start();
+        timer = new DispatcherTimer{Interval=TimeSpan.FromMinutes(2)}; timer.Tick += async delegate { if (!busy && !ready) await Check(false, false); }; timer.Start();
     }
     private Image Skin(string resource,double w,double h){
         var img=new Image{Width=w,Height=h,Stretch=Stretch.Fill};
