@@ -127,7 +127,7 @@ public static class MuFrame
                 if ((int)owner == pid || (int)owner == me.Id) return true;
                 StringBuilder name = new StringBuilder(64);
                 MuFrameNative.GetWindowText(h, name, 64);
-                if (name.ToString() != "GaldeDor") return true;
+                if (name.ToString() != "EmpyreanMU") return true;
                 frame = h; hostPid = owner; return false;
             }, IntPtr.Zero);
             if (frame == IntPtr.Zero) return false;
@@ -135,7 +135,7 @@ public static class MuFrame
             Process host = Process.GetProcessById((int)hostPid);
             try
             {
-                if (!String.Equals(host.ProcessName, "TelvoLin",
+                if (!String.Equals(host.ProcessName, "EmpyreanLauncher",
                     StringComparison.OrdinalIgnoreCase))
                     return false; // not ours - leave it be
                 // The host's start time is compared with this EXE's last write time. A host

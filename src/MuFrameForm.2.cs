@@ -212,7 +212,7 @@ internal sealed partial class MuFrameForm : Form {
         l0 = 8 + logoW + 8;
         l1 = W / 2 - gemH / 2 - 6;
         r0 = W / 2 + gemH / 2 + 6;
-        r1 = W - 4 - 88 - 16;
+        r1 = W - 4 - Px(88) - Px(16);
     }
     private bool HeroPanelMode { get { return inWorld && !Compact && status != null && Environment.GetEnvironmentVariable("EMPYREAN_FRAME_V4_BAR") != "1"; } }
     /// <summary>

@@ -344,7 +344,7 @@ internal sealed partial class MuFrameForm : Form
                     // 160 px the crest is skipped and logw becomes 0, so the taglines use the
                     // centre as their edge.
                     logw = Math.Min(Px(330f), W - Px(420f));
-                    if (logw >= Px(160f)) Crest9(g, W / 2, logw);
+                    if (logw >= Px(160f)) Emblem(g, W / 2, logw);
                     else logw = 0;
                 }
                 else

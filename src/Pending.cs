@@ -1,1 +1,14 @@
 public class DisplayPreference{} public class MuOptionDocument{}
+// accounts placeholders (EmpyreanLauncher.2.cs)
+public class MeView{public string account;public System.Collections.Generic.Dictionary<string,object> jewel_bank;public MeCharacter[] characters;}
+public class MeCharacter{public string name,map;public int level,master_level,@class;public int? resets,map_id,x,y;public bool online;public MeLive live;}
+public class MeLive{public int hp,max_hp,mp,max_mp,sd,max_sd,ag,max_ag;public string updated_at;}
+public class WarehouseView{public WarehouseItem[] items;}
+public class WarehouseItem{public int page;}
+// display placeholder (MuProcessIdentity)
+public static class MuProcessIdentity{
+    public static MuProcessIdentityResult Inspect(string root,int pid,IMuProcessImageQuery query){return MuProcessIdentityResult.Unknown;}
+    public static bool? LauncherElevated(){return null;}
+    public static bool TryGetCreationTimeUtc(int pid,out System.DateTime createdUtc){createdUtc=default(System.DateTime);return false;}
+}
+public class CompanionAuthException:System.Exception{public CompanionAuthException(string m):base(m){}}
