@@ -35,14 +35,14 @@ internal sealed partial class MuFrameForm : Form
         heroW = Math.Min(heroW, Px(300f));
         int evW = rich ? Px(196f) : Px(170f), timeW = rich ? Px(96f) : 0, titleW = rich ? CW(g, "EmpyreanMU", 16f, true) + Px(48f) : 0;
         int n = bar.Count, bg = Px(6f), bh = rich ? Math.Min(chipH, Px(48f)) : chipH;
-        int bw = rich && bh >= Px(44f) ? Px(72f) : Math.Max(Px(30f), bh + Px(8f));
+        int bw = rich && bh >= Px(44f) ? Px(72f) : Px(40f);
         bool showTime = rich, showTitle = rich, captions = bw >= Px(72f);
         // fit: drop the title, then the realm clock, then the captions, then narrow the event
         // rail, then hide buttons one at a time until the strip fits
         Func<int> needed = () => m + heroW + gap + evW + pad * 2 + (showTime ? gap + timeW + pad * 2 : 0) + (showTitle ? gap + titleW : 0) + gap + n * bw + (n - 1) * bg + (W - right);
         if (needed() > W) showTitle = false;
         if (needed() > W) showTime = false;
-        if (needed() > W && captions) { captions = false; bw = Math.Max(Px(30f), bh + Px(8f)); }
+        if (needed() > W && captions) { captions = false; bw = Px(40f); }
         if (needed() > W) evW = Px(140f);
         while (n > 0 && needed() > W) n--;
 
