@@ -1,1 +1,1 @@
-public class DisplayPreference{} public class MuOptionDocument{}
+public class DisplayPreference{}
