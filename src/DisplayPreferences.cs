@@ -267,7 +267,7 @@ public static class DisplayPreferences
         try
         {
             // One launcher-data marker is the only persistent enable state.
-            GameOptions.AtomicBytes(marker, new UTF8Encoding(false).GetBytes(Engine.Json.Serialize(new { Schema = 1, MonitorResolution = monitorWidth + "x" + monitorHeight, Result = result, Selected = selected == null ? null : selected.Width + "x" + selected.Height, At = DateTime.UtcNow.ToString("o") })));
+            GameOptions.AtomicBytes(marker, new UTF8Encoding(false).GetBytes(Engine.Json.Serialize(new { Schema = 1, MonitorResolution = monitorWidth + "x" + monitorHeight, Outcome = result, Selected = selected == null ? null : selected.Width + "x" + selected.Height, At = DateTime.UtcNow.ToString("o") })));
         }
         catch { }
         return result == "applied";

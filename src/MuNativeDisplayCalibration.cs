@@ -260,7 +260,7 @@ public static class MuNativeDisplayCalibration
                 GameOptions.AtomicBytes(FilePath(root,JournalPath),new System.Text.UTF8Encoding(false).GetBytes(Engine.Json.Serialize(journal)));
                 var core=new NativeDisplayCalibrationCore(context,beforeImage,candidates,DateTime.UtcNow);
                 int invalid=0;
-                while(core.State==NativeCalibrationState.NotStarted){
+                while(core.State==NativeCalibrationState.Ready){
                     if(cancel.IsCancellationRequested){core.Cancel();break;}
                     var attempt=core.Next(DateTime.UtcNow);if(attempt==null)break;
                     // A remote test changes only the remote index and a local test only the
@@ -311,7 +311,7 @@ public static class MuNativeDisplayCalibration
                             core.Observe(new NativeCalibrationObservation(process.Id,created,DateTime.UtcNow,viewport==null?0:viewport.Width,viewport==null?0:viewport.Height,viewport!=null,exited));
                             if(core.State==NativeCalibrationState.Observing)Thread.Sleep(200);
                         }
-                    }catch{core.LaunchFailed(attempt);throw;}
+                    }catch{if(core.OwnedProcessId==0)core.LaunchFailed(attempt);throw;}
                     if(progress!=null)progress.Report(core.LastOutcome=="exact-window-match-pending-restoration"?"Resolution matched. Finishing the test...":"Selected mode did not match. Restoring settings...");
                     int exitedProcess=process.Id;StopRequest(process,created,progress);process.Dispose();process=null;RestoreUnlocked(root,registry);
                     var restoredDoc=new MuOptionDocument(File.ReadAllBytes(option));
@@ -325,7 +325,7 @@ public static class MuNativeDisplayCalibration
                     // After a failed attempt that was restored, the allowed list shrinks back to
                     // the original tuple, so later changes to the attempt's values are not taken
                     // as this test's.
-                    if(core.State==NativeCalibrationState.NotStarted){journal.Allowed=new[]{Tuple(beforeDoc)};GameOptions.AtomicBytes(FilePath(root,JournalPath),new System.Text.UTF8Encoding(false).GetBytes(Engine.Json.Serialize(journal)));}
+                    if(core.State==NativeCalibrationState.Ready){journal.Allowed=new[]{Tuple(beforeDoc)};GameOptions.AtomicBytes(FilePath(root,JournalPath),new System.Text.UTF8Encoding(false).GetBytes(Engine.Json.Serialize(journal)));}
                 }
                 cancel.ThrowIfCancellationRequested();
                 throw new System.IO.IOException("The selected mode could not be verified. Previous settings were restored; no other resolution was tried.");
