@@ -232,10 +232,10 @@ public static class DisplayPreview
             // buttons are touched.
             window.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(delegate
             {
-                List<RadioButton> modes = FindAll<RadioButton>(window).Where(r => r.GroupName == "DisplayMode").ToList();
-                // The mode is set only when exactly two display-mode radio buttons exist; the first
-                // is taken as windowed, the second as fullscreen.
-                if (modes.Count == 2)
+                List<RadioButton> modes = FindAll<RadioButton>(window).ToList();
+                // The window's first two radio buttons are the display mode (the companion-corner
+                // pair follows them); the first is taken as windowed, the second as fullscreen.
+                if (modes.Count >= 2)
                 {
                     modes[windowedMode ? 0 : 1].IsChecked = true;
                 }
