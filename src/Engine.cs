@@ -170,7 +170,7 @@ public static class Engine
         Atomic(installed, json); Atomic(version, m.version.ToString(CultureInfo.InvariantCulture));
         foreach (var p in removals) cache.Remove(p);
         SaveCache(root, cache);
-        File.Delete(journalPath); Directory.Delete(rollback, true);
+        File.Delete(journalPath); if (Directory.Exists(rollback)) Directory.Delete(rollback, true);
         foreach (var f in work) File.Delete(Path.Combine(staging, f.sha256));
     }
     /// <summary>Rolls back an interrupted install recorded in State/journal.json from State/rollback.</summary>
