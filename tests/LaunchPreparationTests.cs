@@ -121,4 +121,20 @@ public class LaunchPreparationTests
             Assert.Equal("C:/elsewhere/arialuni.ttf", foreign.Registration);
         }
     }
+    sealed class Images : IMuProcessImageQuery
+    {
+        public string Path;
+        public bool TryGetImagePath(int processId, out string imagePath) { imagePath = Path; return Path != null; }
+    }
+
+    [Fact]
+    public void AProcessIsThisClientOnlyWhenItRunsThisRootsMainExe()
+    {
+        using (var r = new DisplayRoot())
+        {
+            Assert.Equal(MuProcessIdentityResult.Match, MuProcessIdentity.Inspect(r.Path, 7, new Images { Path = r.File("main.exe") }));
+            Assert.Equal(MuProcessIdentityResult.Other, MuProcessIdentity.Inspect(r.Path, 7, new Images { Path = r.File("other/main.exe") }));
+            Assert.Equal(MuProcessIdentityResult.Unknown, MuProcessIdentity.Inspect(r.Path, 7, new Images()));
+        }
+    }
 }
