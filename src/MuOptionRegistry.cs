@@ -7,7 +7,7 @@ using Microsoft.Win32;
 /// </summary>
 public sealed class MuOptionRegistry : IMuOptionRegistry
 {
-    public const string KeyPath = "Software\\Webzen\\Mu\\Config";
+    const string KeyPath = "Software\\Webzen\\Mu\\Config";
 
     public int? Read(string name)
     {
