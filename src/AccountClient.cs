@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -112,6 +113,17 @@ public class AccountClient {
         if (text.Length > 65536) throw new Exception("Invalid security response");
         return Engine.Json.Deserialize<Dictionary<string, object>>(text);
     }
+
+    // The security code of the full-art account screens: {svg: base64 SVG, codeId, expiresAt}.
+    public async Task<Dictionary<string, object>> Captcha() {
+        Guard();
+        string text = await client.GetStringAsync(Base + "/api/captcha");
+        if (text.Length > 65536) throw new Exception("Invalid security response");
+        return Engine.Json.Deserialize<Dictionary<string, object>>(text);
+    }
+
+    // The code's expiry as sent by the server, in UTC.
+    public DateTime Expires(string expiresAt) { return DateTime.Parse(expiresAt, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal); }
 
     public async Task<CharacterRoster> Characters() {
         using (var r = await client.GetAsync(Base + "/api/characters")) {

@@ -1,1 +1,1 @@
-public class DisplayPreference{} public class MuOptionDocument{}
+public class DisplayPreference{} public class MuOptionDocument{public MuOptionDocument(byte[] b){throw new System.NotImplementedException();}public byte[] WithAccountId(string id){throw new System.NotImplementedException();}public string AccountId;public string Canonical(){throw null;}public int DesktopIndex,RemoteIndex,WindowMode;}
