@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+// Engine.HashReads is one process-wide counter, so no other test may hash while these count.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class EngineTests : IDisposable
+{
+    readonly string dir = Path.Combine(Path.GetTempPath(), "EngineTests-" + Guid.NewGuid().ToString("N"));
+    string Root => Path.Combine(dir, "client");
+    string Staging => Path.Combine(Engine.State(Root), "staging");
+    public void Dispose() { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+
+    // Signs a catalog of the given client files through the stand-in; payloads go to payloadFolder (staging by default).
+    string Catalog(long version, Dictionary<string, string> files, string payloadFolder = null, params string[] remove)
+    {
+        var src = Path.Combine(dir, "src" + Guid.NewGuid().ToString("N"));
+        foreach (var f in files) { var p = Path.Combine(src, f.Key); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllText(p, f.Value); }
+        return UpdateSigner.Sign(UpdateSigner.Catalog(src, version, DateTime.UtcNow.AddDays(1), payloadFolder ?? Staging, remove));
+    }
+    string Read(string path) => File.ReadAllText(Engine.Safe(Root, path));
+    List<Payload> Prepare(string json, bool repair = false) => Engine.Prepare(Root, json, CancellationToken.None, (s, v) => { }, repair).GetAwaiter().GetResult();
+
+    [Fact]
+    public void InstallThenUpdate()
+    {
+        var v1 = Catalog(1, new Dictionary<string, string> { { "a.txt", "a1" }, { "Data/b.txt", "b1" } });
+        Engine.Install(Root, v1);
+        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a2, longer" }, { "Data/b.txt", "b1" }, { "new.txt", "n" } });
+        Engine.Install(Root, v2);
+        Assert.Equal(new[] { "a2, longer", "b1", "n" }, new[] { Read("a.txt"), Read("Data/b.txt"), Read("new.txt") });
+        Assert.Equal(2, Engine.Version(Root));
+        Assert.Equal(v2, File.ReadAllText(Path.Combine(Engine.State(Root), "installed.json")));
+        Assert.Equal(3, Engine.Previous(Root).files.Length);
+        Assert.ThrowsAny<Exception>(() => Engine.Install(Root, v1));
+    }
+
+    [Fact]
+    public void LockedFileStopsInstallAndRecoverRollsBack()
+    {
+        Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a1" }, { "b.txt", "b1" } }));
+        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a2, longer" }, { "b.txt", "b2, longer" } });
+        using (File.Open(Engine.Safe(Root, "b.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => Engine.Install(Root, v2));
+        Assert.Equal("a2, longer", Read("a.txt"));
+        Engine.Recover(Root);
+        Assert.Equal(new[] { "a1", "b1" }, new[] { Read("a.txt"), Read("b.txt") });
+        Assert.Equal(1, Engine.Version(Root));
+        Engine.Install(Root, v2);
+        Assert.Equal("b2, longer", Read("b.txt"));
+    }
+
+    [Fact]
+    public void ManagedDeleteRefusesModifiedFile()
+    {
+        Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { "obsolete.dat", "old" } }));
+        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a" } }, null, "obsolete.dat");
+        File.WriteAllText(Engine.Safe(Root, "obsolete.dat"), "user modified");
+        Assert.ThrowsAny<InvalidDataException>(() => Engine.Install(Root, v2));
+        Assert.Equal("user modified", Read("obsolete.dat"));
+        Assert.Equal(1, Engine.Version(Root));
+        File.WriteAllText(Engine.Safe(Root, "obsolete.dat"), "old");
+        Engine.Install(Root, v2);
+        Assert.False(File.Exists(Engine.Safe(Root, "obsolete.dat")));
+    }
+
+    [Fact]
+    public void WarmCacheReadsNothingAndRepairHashesEverything()
+    {
+        var v1 = Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { "b.txt", "b" } });
+        Engine.Install(Root, v1);
+        var head = Engine.VerifyHead(UpdateSigner.Sign(UpdateSigner.Head(v1, 1, DateTime.UtcNow.AddDays(1))), 1);
+        Assert.True(Engine.CachedInstallReady(Root, head));
+        var locks = new[] { "a.txt", "b.txt" }.Select(p => File.Open(Engine.Safe(Root, p), FileMode.Open, FileAccess.Read, FileShare.None)).ToList();
+        try
+        {
+            Engine.HashReads = 0;
+            Assert.Empty(Prepare(v1));
+            Engine.Install(Root, v1);
+            Assert.Equal(0, Engine.HashReads);
+            Assert.ThrowsAny<IOException>(() => Prepare(v1, true));
+        }
+        finally { locks.ForEach(l => l.Dispose()); }
+        Engine.HashReads = 0;
+        Assert.Empty(Prepare(v1, true));
+        Assert.Equal(2, Engine.HashReads);
+        File.Delete(Path.Combine(Engine.State(Root), "verified-files.json"));
+        Assert.False(Engine.CachedInstallReady(Root, head));
+    }
+
+    [Fact]
+    public void RepairFindsChangeAndApplyInstallsPendingCatalog()
+    {
+        Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { "b.txt", "b" } }));
+        var server = Path.Combine(dir, "payload");
+        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a" }, { "b.txt", "B" } }, server);
+        var changes = Prepare(v2, true);
+        Assert.Equal("b.txt", Assert.Single(changes).path);
+        Directory.CreateDirectory(Staging);
+        File.Copy(Path.Combine(server, changes[0].sha256), Path.Combine(Staging, changes[0].sha256));
+        var pending = Path.Combine(Engine.State(Root), "pending.json");
+        Engine.Atomic(pending, v2);
+        Engine.Install(Root, File.ReadAllText(pending));
+        Assert.Equal("B", Read("b.txt"));
+        Assert.Equal(2, Engine.Version(Root));
+    }
+
+    [Theory]
+    [InlineData("signature")]
+    [InlineData("expired")]
+    [InlineData("downgrade")]
+    [InlineData("traversal")]
+    [InlineData("launcher state")]
+    [InlineData("duplicate")]
+    [InlineData("head signature")]
+    [InlineData("head expired")]
+    [InlineData("head downgrade")]
+    public void VerifyRefuses(string what)
+    {
+        var files = new[] { new Payload { path = "Data/a.txt", sha256 = new string('a', 64), size = 1 } };
+        Func<string, DateTime, Payload[], string> sign = (p, until, f) => UpdateSigner.Sign(new Manifest { schema = 1, version = 2, expires = UpdateSigner.Expires(until), files = f.Concat(p == null ? new Payload[0] : new[] { new Payload { path = p, sha256 = files[0].sha256, size = 1 } }).ToArray() });
+        var good = sign(null, DateTime.UtcNow.AddDays(1), files);
+        var head = UpdateSigner.Sign(UpdateSigner.Head(good, 2, DateTime.UtcNow.AddDays(1)));
+        Engine.Verify(good, 2); Engine.VerifyHead(head, 2);
+        var forged = Engine.Json.Deserialize<Envelope>(good);
+        forged.signature = Engine.Json.Deserialize<Envelope>(head).signature;
+        Action refused;
+        switch (what)
+        {
+            case "signature": refused = () => Engine.Verify(Engine.Json.Serialize(forged)); break;
+            case "expired": refused = () => Engine.Verify(sign(null, DateTime.UtcNow.AddMinutes(-1), files)); break;
+            case "downgrade": refused = () => Engine.Verify(good, 3, false); break;
+            case "traversal": refused = () => Engine.Verify(sign("Data/../../x", DateTime.UtcNow.AddDays(1), files)); break;
+            case "launcher state": refused = () => Engine.Verify(sign(".empyrean/installed.json", DateTime.UtcNow.AddDays(1), files)); break;
+            case "duplicate": refused = () => Engine.Verify(sign("DATA/A.TXT", DateTime.UtcNow.AddDays(1), files)); break;
+            case "head signature": refused = () => Engine.VerifyHead(Engine.Json.Serialize(new Envelope { payload = Engine.Json.Deserialize<Envelope>(head).payload, signature = Engine.Json.Deserialize<Envelope>(good).signature }), 0); break;
+            case "head expired": refused = () => Engine.VerifyHead(UpdateSigner.Sign(UpdateSigner.Head(good, 2, DateTime.UtcNow.AddMinutes(-1))), 0); break;
+            default: refused = () => Engine.VerifyHead(head, 3); break;
+        }
+        Assert.ThrowsAny<Exception>(refused);
+    }
+}
