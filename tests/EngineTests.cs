@@ -109,6 +109,20 @@ public class EngineTests : IDisposable
         Assert.Equal(2, Engine.Version(Root));
     }
 
+    [Fact]
+    public void OptionFileKeepsPlayerDisplayChoicesAcrossUpdates()
+    {
+        var v1 = Catalog(1, new Dictionary<string, string> { { "LauncherOption.if", "DevModeIndex:1\r\nRDevModeIndex:0\r\nWindowMode:1\r\nID:\r\nVolume:5\r\n" } });
+        Engine.Install(Root, v1);
+        File.WriteAllText(Engine.Safe(Root, "LauncherOption.if"), "DevModeIndex:3\r\nRDevModeIndex:0\r\nWindowMode:0\r\nID:player1\r\nVolume:5\r\n");
+        Assert.Empty(Prepare(v1));
+        var v2 = Catalog(2, new Dictionary<string, string> { { "LauncherOption.if", "DevModeIndex:1\r\nRDevModeIndex:0\r\nWindowMode:1\r\nID:\r\nVolume:7\r\n" } });
+        Assert.Single(Prepare(v2));
+        Engine.Install(Root, v2);
+        Assert.Equal("DevModeIndex:3\r\nRDevModeIndex:0\r\nWindowMode:0\r\nID:player1\r\nVolume:7\r\n", Read("LauncherOption.if"));
+        Assert.Empty(Prepare(v2));
+    }
+
     [Theory]
     [InlineData("signature")]
     [InlineData("expired")]
