@@ -1,1 +1,3 @@
-public class DisplayPreference{} public class MuOptionDocument{public MuOptionDocument(byte[] b){throw new System.NotImplementedException();}public byte[] WithAccountId(string id){throw new System.NotImplementedException();}public string AccountId;public string Canonical(){throw null;}public int DesktopIndex,RemoteIndex,WindowMode;}
+public class DisplayPreference{}
+// Placeholder for the display helper's MuProcessIdentity, so Engine compiles.
+public static class MuProcessIdentity{public static MuProcessIdentityResult Inspect(string root,int pid,IMuProcessImageQuery query){throw new System.NotImplementedException();}}
