@@ -77,8 +77,11 @@ public class AccountClientTests : IDisposable
         string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         try
         {
-            Assert.Equal(0, SavedAccountStore.Test(dir, null));
-            Assert.DoesNotContain(File.ReadAllLines(Path.Combine(dir, "saved-accounts-test.txt")), l => l.StartsWith("FAIL"));
+            Directory.CreateDirectory(dir);
+            string sample = Path.Combine(dir, "LauncherOption.if");
+            File.WriteAllText(sample, "DevModeIndex:3\r\nRDevModeIndex:0\r\nWindowMode:1\r\nID:\r\nVolume:5\r\n");
+            Assert.Equal(0, SavedAccountStore.Test(dir, sample));
+            Assert.All(File.ReadAllLines(Path.Combine(dir, "saved-accounts-test.txt")), l => Assert.StartsWith("PASS", l));
         }
         finally { Directory.Delete(dir, true); }
     }
