@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using Xunit;
 
 public class SelfTestTests
@@ -5,6 +7,8 @@ public class SelfTestTests
     [Fact]
     public void SelftestSwitchPasses()
     {
-        Assert.Equal(0, Tests.Run());
+        var before = Directory.GetDirectories(Path.GetTempPath(), "EmpyreanTests-*");
+        try { Assert.Equal(0, Tests.Run()); }
+        finally { foreach (var d in Directory.GetDirectories(Path.GetTempPath(), "EmpyreanTests-*").Except(before)) Directory.Delete(d, true); }
     }
 }
