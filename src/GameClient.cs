@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 
 // A running game client (main.exe) as the companion sees it: its game window, the in-world state
 // read from the window title, and the window state.
@@ -18,6 +19,7 @@ public class GameClient
 public static class GameClientScan
 {
     [DllImport("user32.dll")] static extern bool IsIconic(IntPtr hwnd);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "GetWindowTextW")] static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int max);
     [DllImport("user32.dll", EntryPoint = "GetWindowLongW")] static extern int GetWindowLong(IntPtr hwnd, int index);
     const int GWL_STYLE = -16, WS_CAPTION = 0x00C00000;
 
@@ -31,10 +33,13 @@ public static class GameClientScan
             {
                 try
                 {
-                    // The main window is the visible unowned top-level one, and it stays the same
-                    // while the game is minimized.
-                    var c = new GameClient { Pid = p.Id, Window = p.MainWindowHandle };
-                    MuFrameStatus s = MuFrameStatus.FromTitle(p.MainWindowTitle);
+                    // The game window as the frame finds it; a minimized game has no client area
+                    // there, so its main window stands in.
+                    IntPtr h = MuFrame.FindGameWindow(p.Id);
+                    var c = new GameClient { Pid = p.Id, Window = h != IntPtr.Zero ? h : p.MainWindowHandle };
+                    var title = new StringBuilder(256);
+                    if (c.Window != IntPtr.Zero) GetWindowText(c.Window, title, title.Capacity);
+                    MuFrameStatus s = MuFrameStatus.FromTitle(title.ToString());
                     if (s != null && s.InWorld)
                     {
                         c.InWorld = true; c.Name = s.Character;
