@@ -359,7 +359,9 @@ public partial class Launcher : Window {
         if(args.Length==6 && args[0]=="--settings-preview")return DisplayPreview.Render(args[1],args[2],int.Parse(args[3]),int.Parse(args[4]),args[5]=="1");
         if(args.Length>1 && args[0]=="--render-preview"){CaptureDirectory=args[1];RenderOnly=true;new Application().Run(new Launcher());return 0;}
         if(args.Length>1 && args[0]=="--capture")CaptureDirectory=args[1];
-        if(args.Length>1 && args[0]=="--auth-test")return AccountClient.Test(args[1]);
+        // An optional third argument points the probe at a local account service, with the same
+        // loopback-only check as --companion-preview.
+        if(args.Length>1 && args[0]=="--auth-test"){if(args.Length==3 && Regex.IsMatch(args[2],@"^http://127\.0\.0\.1:[0-9]{2,5}$"))AccountClient.TestBase=args[2];return AccountClient.Test(args[1]);}
         if(args.Length>0 && args[0]=="--selftest")return Tests.Run();
         if(args.Length>0 && args[0]=="--integration")return Integration.Run(args[1]);
         var owner=new Mutex(false,"Local\\EmpyreanMU-"+Convert.ToBase64String(Encoding.UTF8.GetBytes(AppDomain.CurrentDomain.BaseDirectory)).Replace('/','_'));
