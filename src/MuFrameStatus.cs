@@ -24,19 +24,11 @@ public class MuFrameStatus
         catch { return null; }
     }
 
-    // Written to a temporary file and moved into place, so the frame never reads half a file.
-    // Failures are swallowed so that they never affect the launcher's poll.
+    // Written atomically, so the frame never reads half a file. Failures are swallowed so that
+    // they never affect the launcher's poll.
     public static void Write(string root, MuFrameStatus s)
     {
-        try
-        {
-            string path = StatusPath(root);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string tmp = path + ".tmp";
-            File.WriteAllText(tmp, Json.Serialize(s));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
-        }
+        try { Engine.Atomic(StatusPath(root), Json.Serialize(s)); }
         catch { }
     }
 

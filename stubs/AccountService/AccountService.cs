@@ -16,12 +16,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 public sealed class AccountService : IDisposable {
@@ -53,11 +51,7 @@ public sealed class AccountService : IDisposable {
     public AccountService(string dataFile, int port) {
         var data = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(dataFile ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "account-data.json")));
         foreach (var a in List(data["accounts"])) accounts[(string)a["username"]] = a;
-        if (port == 0) { var t = new TcpListener(IPAddress.Loopback, 0); t.Start(); port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop(); }
-        Base = "http://127.0.0.1:" + port;
-        listener.Prefixes.Add(Base + "/");
-        listener.Start();
-        Task.Run(async () => { while (listener.IsListening) { HttpListenerContext c; try { c = await listener.GetContextAsync(); } catch { return; } var _ = Task.Run(() => Handle(c)); } });
+        Base = "http://127.0.0.1:" + LoopbackServer.Serve(listener, port, "", Handle);
     }
 
     public void Dispose() { listener.Close(); }

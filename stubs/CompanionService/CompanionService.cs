@@ -11,11 +11,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 public sealed class CompanionService : IDisposable {
@@ -37,11 +35,7 @@ public sealed class CompanionService : IDisposable {
     public CompanionService(string dataFile, int port) {
         var data = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(dataFile ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "companion-data.json")));
         foreach (var a in List(data["accounts"])) accounts[(string)a["account"]] = a;
-        if (port == 0) { var t = new TcpListener(IPAddress.Loopback, 0); t.Start(); port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop(); }
-        Base = "http://127.0.0.1:" + port + "/companion/v1";
-        listener.Prefixes.Add(Base + "/");
-        listener.Start();
-        Task.Run(async () => { while (listener.IsListening) { HttpListenerContext c; try { c = await listener.GetContextAsync(); } catch { return; } var _ = Task.Run(() => Handle(c)); } });
+        Base = "http://127.0.0.1:" + LoopbackServer.Serve(listener, port, "/companion/v1", Handle) + "/companion/v1";
     }
 
     public void Dispose() { listener.Close(); }
