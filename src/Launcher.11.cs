@@ -113,12 +113,14 @@ public partial class Launcher : Window
     void CompanionWindow(Window window)
     {
         Action openSettings = delegate { window.Close(); WindowState = WindowState.Normal; Show(); Activate(); Settings(); };
+        companionSettings.Click += delegate { openSettings(); };
         Action layout = null;
         layout = delegate {
-                    // The shared settings and frame-note elements are detached first because every
-                    // layout pass builds a fresh tree, and the views may re-add them.
+                    // The shared status, settings and frame-note elements are detached first because
+                    // every layout pass builds a fresh tree, and the views may re-add them.
                     if (companionSettings.Parent != null) ((System.Windows.Controls.Panel)companionSettings.Parent).Children.Remove(companionSettings);
                     if (companionFrameNote.Parent != null) ((System.Windows.Controls.Panel)companionFrameNote.Parent).Children.Remove(companionFrameNote);
+                    if (companionStatus.Parent != null) ((System.Windows.Controls.Panel)companionStatus.Parent).Children.Remove(companionStatus);
                     bool c = compCompact;
                     double width = c ? 250 : 440;
                     // The compact view is 250 wide and 244 tall, or 286 with vitals; the extended
@@ -192,6 +194,10 @@ public partial class Launcher : Window
                     System.Windows.Controls.Canvas.SetLeft(handle, edge); part.Children.Add(handle);
                     window.Content = part;
                 };
+        // Every redraw of the companion, from here or from the launcher's flows, goes through this
+        // layout, which lays out the window once now so it has content when shown.
+        compRelayout = dashRender = layout;
+        layout();
         int tick = 0;
         dashClock.Tick += (o, e) => {
             tick++;
@@ -210,14 +216,19 @@ public partial class Launcher : Window
         EventHandler display = delegate { window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate { DockCompanion(window); })); };
         // Only desktop preference changes, such as the work area, require docking again.
         UserPreferenceChangedEventHandler pref = (o, e) => { if (e.Category == UserPreferenceCategory.Desktop) display(o, e); };
-        CompanionPrefs.Changed += prefsChanged;
-        SystemEvents.DisplaySettingsChanged += display;
-        SystemEvents.UserPreferenceChanged += pref;
+        // cq holds the polls and the start-up: it docks, starts the timers, loads events, restores
+        // the session and subscribes the three handlers above once, on Loaded.
+        var q = new cq { aeu = this, window = window, layout = layout, compScan = compScan, prefsChanged = prefsChanged, display = display, pref = pref };
+        compPoll.Tick += delegate { q.PollDash(); };
+        compScan.Tick += delegate { q.ScanTick(); };
+        window.Loaded += delegate { q.StartCompanion(); };
+        // This window's own timers: by Closed the fields may already hold a newer companion's.
+        System.Windows.Threading.DispatcherTimer clock = dashClock, poll = compPoll;
         window.SizeChanged += delegate { window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(delegate { KeepDocked(window); })); };
         window.Closed += delegate {
             // The timers are stopped and the static handlers removed on close; SystemEvents is
             // static, so any handler left attached would keep this window alive.
-            dashClock.Stop(); compPoll.Stop(); compScan.Stop();
+            clock.Stop(); poll.Stop(); compScan.Stop();
             CompanionPrefs.Changed -= prefsChanged;
             SystemEvents.DisplaySettingsChanged -= display;
             SystemEvents.UserPreferenceChanged -= pref;

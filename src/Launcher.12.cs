@@ -78,14 +78,16 @@ public partial class Launcher : Window {
             aeu.dashClock.Start();
             aeu.compPoll.Start();
             compScan.Start();
+            // Subscribed before the await, so a window closed while the session is restored has
+            // them removed by its Closed handler.
+            CompanionPrefs.Changed += prefsChanged;
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += display;
+            Microsoft.Win32.SystemEvents.UserPreferenceChanged += pref;
             aeu.LoadDashEvents();
             // The session is restored before the fallback roster load, so a restored sign-in
             // suppresses that load.
             await aeu.RestoreCompanionSession();
             if (aeu.SignedInAs == null) aeu.LoadDashRoster();
-            CompanionPrefs.Changed += prefsChanged;
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += display;
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += pref;
         }
     }
 
@@ -131,6 +133,7 @@ public partial class Launcher : Window {
                 status.X = w != null ? w.x : null;
                 status.Y = w != null ? w.y : null;
                 status.Level = w == null ? 0 : w.level;
+                status.MasterLevel = w == null ? 0 : w.masterLevel;
                 status.Resets = w == null || !w.resets.HasValue ? 0 : w.resets.Value;
                 // The class name comes from the roster card, since it is taken from there rather
                 // than from the live entry.

@@ -57,7 +57,10 @@ public partial class Launcher : Window
             if (!string.IsNullOrEmpty(fn)) frameNote = fn;
         }
 
-        companionStatus = new TextBlock { Text = "" };
+        // ShowCompanion writes the start-up messages here (window size, the wait notice); the views
+        // show it above the DISPLAY SETTINGS button once it has text.
+        companionStatus = new TextBlock { Text = "", FontFamily = new FontFamily("Segoe UI"), FontSize = 10.5, TextWrapping = TextWrapping.Wrap,
+            Foreground = B(DTeal), TextAlignment = TextAlignment.Center, Margin = new Thickness(8, 8, 8, 0) };
         companionSettings = new Button
         {
             Content = "DISPLAY SETTINGS", Height = 24, Padding = new Thickness(10, 0, 10, 0),
@@ -78,26 +81,6 @@ public partial class Launcher : Window
                 ? Visibility.Collapsed : Visibility.Visible,
             Text = frameNote ?? ""
         };
-
-        Action openSettings = delegate
-        {
-            Show();
-            Activate();
-        };
-        companionSettings.Click += delegate { openSettings(); };
-
-        // The variable is declared before it is assigned so the delegate can pass itself into
-        // CompactView. Click handlers inside the view then rebuild through the same delegate.
-        Action layout = null;
-        layout = delegate
-        {
-            w.Content = CompactView(w, openSettings, layout);
-        };
-        // Both hooks call through the layout delegate, so every redraw takes the current compact,
-        // page and selection state.
-        compRelayout = delegate { layout(); };
-        dashRender = delegate { layout(); };
-        layout();
 
         dashClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         int tick = 0;
@@ -120,42 +103,11 @@ public partial class Launcher : Window
             if (companion != null && companion.IsVisible && !compDragging && !HoldLayout)
                 compRelayout();
         };
-        // This faster two-second scan starts only after Loaded, while compPoll is started
-        // elsewhere.
-        var compScan = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        compScan.Tick += delegate {
-            ScanClients();
-            if (companion != null && companion.IsVisible && !compDragging && !HoldLayout)
-                compRelayout();
-        };
-        // Display preferences are read again from the prefs file on each system preference change,
-        // because Topmost is stored there.
-        var prefsChanged = new Action(delegate {
-            compPrefs = CompanionPrefs.Read(root);
-            w.Topmost = compPrefs.TopMost;
-            compRelayout();
-        });
-        var display = new EventHandler(delegate {
-            // A settings change can alter the monitor size or DPI. The window is rebuilt first,
-            // then moved back to its corner unless a drag is in progress.
-            compRelayout();                       // physical scale may have changed too
-            if (HasSide && !compDragging) DockCompanion(w);
-        });
-        var pref = new UserPreferenceChangedEventHandler(
-            delegate { w.Dispatcher.BeginInvoke(prefsChanged); });
-        w.SizeChanged += delegate { SnapCompanion(w); };
-        w.Loaded += delegate {
-            StyleCompanion(w); DockCompanion(w);
-            compScan.Start();
-            // These static SystemEvents handlers would keep the window alive. They are removed in
-            // Closed to match each subscription.
-            SystemEvents.DisplaySettingsChanged += display;
-            SystemEvents.UserPreferenceChanged += pref;
-        };
-        // All three timers are stopped so none of them touches a closed window.
-        w.Closed += delegate { compPoll.Stop(); compScan.Stop(); dashClock.Stop();
-            SystemEvents.DisplaySettingsChanged -= display;
-            SystemEvents.UserPreferenceChanged -= pref; };
+        // WS_MINIMIZEBOX goes on the HWND once it exists. The layout (compact or extended), the
+        // DISPLAY SETTINGS action, the scan, polls, docking and the prefs/display hooks, with their
+        // removal on Closed, are CompanionWindow's.
+        w.Loaded += delegate { StyleCompanion(w); };
+        CompanionWindow(w);
         return w;
     }
 
@@ -382,8 +334,9 @@ public partial class Launcher : Window
         }
         s.Children.Add(acctbtn);
 
-        // The same settings button and frame note instances are reused on every rebuild, since
-        // they are created once per window.
+        // The same status, settings button and frame note instances are reused on every rebuild,
+        // since they are created once per window.
+        if (companionStatus.Text.Length > 0) s.Children.Add(companionStatus);
         s.Children.Add(companionSettings);
         s.Children.Add(companionFrameNote);
         return s;

@@ -371,8 +371,9 @@ public partial class Launcher : Window
         mediaRow("Live Stream", "Featured streamer");
         mediaRow("Empyrean Radio", "Music while you play");
         blocks.Children.Add(media);
-        // These two elements are fields reused on each render, so a previous parent has to be gone
+        // These elements are fields reused on each render, so a previous parent has to be gone
         // before they are added here; WPF allows a visual only one parent.
+        if (this.companionStatus.Text.Length > 0) blocks.Children.Add(this.companionStatus);
         blocks.Children.Add(this.companionSettings);
         blocks.Children.Add(this.companionFrameNote);
         return blocks;
