@@ -43,7 +43,7 @@ public sealed class GameSettingsWindow : Window {
     // is created below.
     allModes = isRdp => MuNativeDisplayCalibration.SupportedChoices(this.root, sourceModes(isRdp), isRdp,
       windowed.IsChecked == true);
-    Title = "GaldeDor · Game settings";
+    Title = "EmpyreanMU · Game settings";
     Width = 420; Height = 342; ResizeMode = ResizeMode.NoResize;
     WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
     WindowStyle = WindowStyle.None; AllowsTransparency = true; Background = Brushes.Transparent;

@@ -67,7 +67,7 @@ public partial class Launcher : Window
                 // replaced during the await, nothing else on this screen is touched.
                 pass.Clear(); confirm.Clear(); accountBusy = false; if (accountPanel != panel) return;
                 // The deletion PIN is shown only here, once, right after creation.
-                if (register) { MessageBox.Show(this, "Account created. Save your deletion PIN securely:\n\n" + Convert.ToString(result["deletionPin"]), "GaldeDor • One-time account PIN", MessageBoxButton.OK, MessageBoxImage.Information); OpenAccount(false); } else OpenAccount(false);
+                if (register) { MessageBox.Show(this, "Account created. Save your deletion PIN securely:\n\n" + Convert.ToString(result["deletionPin"]), "EmpyreanMU • One-time account PIN", MessageBoxButton.OK, MessageBoxImage.Information); OpenAccount(false); } else OpenAccount(false);
             }
             catch(Exception ex) { error.Text = ex is HttpRequestException ? "Connection unavailable. Try again shortly." : ex.Message; error.ToolTip = error.Text; pass.Clear(); confirm.Clear(); }
             finally { accountBusy=false;user.IsEnabled=pass.IsEnabled=mail.IsEnabled=confirm.IsEnabled=answer.IsEnabled=true; toggle.IsEnabled=true; refresh.IsEnabled=true; }

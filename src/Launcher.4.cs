@@ -36,7 +36,7 @@ public partial class Launcher : Window
 
         var w = new Window
         {
-            ShowActivated = false, Title = "WelnenorMU Companion",
+            ShowActivated = false, Title = "EmpyreanMU Companion",
             WindowStyle = WindowStyle.None, AllowsTransparency = true,
             ResizeMode = ResizeMode.NoResize, Background = Brushes.Transparent,
             WindowStartupLocation = WindowStartupLocation.Manual,
