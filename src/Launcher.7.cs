@@ -151,9 +151,9 @@ public partial class Launcher : Window
         CompanionPrefs.Save(root, new CompanionPrefs { Side = "left", Monitor = @"\\.\DISPLAY2" });
         var loaded = CompanionPrefs.Read(root);
         ok("prefs saved: left on DISPLAY2", loaded.Side == "left" && loaded.Monitor == @"\\.\DISPLAY2");
-        // The file is overwritten directly under .welnenor, so a side outside left and right is
+        // The file is overwritten directly under .empyrean, so a side outside left and right is
         // expected to read back as null.
-        File.WriteAllText(Path.Combine(root, ".welnenor", "companion.json"), "{\"Side\":\"center\"}");
+        File.WriteAllText(Path.Combine(root, ".empyrean", "companion.json"), "{\"Side\":\"center\"}");
         ok("invalid side ignored", CompanionPrefs.Read(root).Side == null);
 
         log.Add(fail == 0 ? "ALL PASS" : "FAILURES: " + fail);

@@ -49,7 +49,7 @@ public partial class Launcher : Window
     /// </summary>
     public static bool SafeNewsUrl(string url)
     {
-        return url != null && Regex.IsMatch(url, @"^https://discord[.]com/channels/000000000000000000/000000000000000000(?:/[0-9]+)?$");
+        return url != null && Regex.IsMatch(url, @"^https://discord[.]com/channels/100000000000000001/100000000000000002(?:/[0-9]+)?$");
     }
 
     public static NewsFeed ParseNews(string raw)
