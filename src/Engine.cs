@@ -136,11 +136,12 @@ public static class Engine
             if (!File.Exists(staged) || new FileInfo(staged).Length != f.size || Hash(staged) != f.sha256) throw new InvalidDataException("Staged update file is missing or damaged: " + f.path);
             work.Add(f);
         }
-        // Only files the previous signed catalog managed are deleted, and only while unchanged.
+        // Only files the previous signed catalog managed are deleted, and only while unchanged; the
+        // player's own option files are never deleted.
         foreach (var p in m.remove ?? new string[0])
         {
             var target = Safe(root, p); var old = prev == null || prev.files == null ? null : prev.files.FirstOrDefault(x => string.Equals(x.path, p, StringComparison.OrdinalIgnoreCase));
-            if (!File.Exists(target) || old == null) continue;
+            if (!File.Exists(target) || old == null || GameOptions.Target(p) || string.Equals(p, SoundPreferences.LocalPath, StringComparison.OrdinalIgnoreCase)) continue;
             if (!Cached(target, old, cache) && Hash(target) != old.sha256) throw new InvalidDataException("A file the update would delete was modified; it was left in place: " + p);
             removals.Add(p);
         }

@@ -68,6 +68,17 @@ public class EngineTests : IDisposable
         Assert.False(File.Exists(Engine.Safe(Root, "obsolete.dat")));
     }
 
+    [Theory]
+    [InlineData("LauncherOption.if")]
+    [InlineData("Data/Sound/Option.ini")]
+    public void CatalogRemovalLeavesUserOwnedFile(string path)
+    {
+        Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { path, "DevModeIndex:1\r\nRDevModeIndex:0\r\nWindowMode:1\r\nID:\r\nVolume:5\r\n" } }));
+        Engine.Install(Root, Catalog(2, new Dictionary<string, string> { { "a.txt", "a2" } }, null, path));
+        Assert.True(File.Exists(Engine.Safe(Root, path)));
+        Assert.Equal(2, Engine.Version(Root));
+    }
+
     [Fact]
     public void WarmCacheReadsNothingAndRepairHashesEverything()
     {
