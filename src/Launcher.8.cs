@@ -59,6 +59,9 @@ public partial class Launcher:Window {
      // are not blank.
      Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(CapturePreviews));     return;
     }
+    // An interrupted install or display test is undone before the first check; a failure here
+    // leaves the launcher running.
+    try{RecoverInstall();}catch{}
     StartFrameWatch();
     Dash();
     await Check(false,Launcher.PlayAfterUpdate);

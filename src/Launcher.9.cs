@@ -136,12 +136,12 @@ public partial class Launcher : Window
             Set(repair
                 ? "Verifying all game files"
                 : "Checking signed updates", 0);
-            List<Payload> changes = await Task.Run(() => Changes(raw));
-            // Deletions listed in the catalog count only when they are not protected; a catalog
-            // that lists only protected paths still counts as up to date.
+            List<Payload> changes = await Task.Run(() => Changes(raw, repair));
+            // Deletions listed in the catalog count only when they are not protected and still on
+            // disk; a catalog that lists only protected or missing paths still counts as up to date.
             String[] deletions = Engine.Verify(raw, Engine.Version(root), false).remove;
             if (changes.Count <= 0 &&
-                (deletions == null || !deletions.Any(item => !Protected(item))))
+                (deletions == null || !deletions.Any(item => !Protected(item) && SafeFileExists(item))))
             {
                 Manifest manifest = Engine.Verify(raw, Engine.Version(root), false);
                 // The catalog is saved before the version file, so a recorded version always has a
@@ -206,12 +206,39 @@ public partial class Launcher : Window
     }
 
     /// <summary>
-    /// Plans the update for a verified catalog: the files whose content differs from the install.
+    /// Plans the update for a verified catalog: the files whose content differs from the install
+    /// (repair hashes every file). Each changed file is downloaded into State/staging/&lt;sha256&gt;
+    /// and checked, and the signed catalog is saved as State/pending.json for --apply.
     /// Runs off the UI thread; progress goes to the status line.
     /// </summary>
-    private List<Payload> Changes(string raw)
+    private List<Payload> Changes(string raw, bool repair)
     {
-        return Engine.Prepare(root, raw, cancelSource.Token, Set).GetAwaiter().GetResult();
+        List<Payload> changes = Engine.Prepare(root, raw, cancelSource.Token, Set, repair).GetAwaiter().GetResult();
+        string staging = Path.Combine(Engine.State(root), "staging");
+        Directory.CreateDirectory(staging);
+        for (int i = 0; i < changes.Count; i++)
+        {
+            Payload f = changes[i];
+            Set("Downloading " + f.path, (double)i / changes.Count);
+            string staged = Path.Combine(staging, f.sha256);
+            using (HttpResponseMessage response = Engine.Http.GetAsync("https://updates.example/launcher/payload/" + f.sha256,
+                HttpCompletionOption.ResponseHeadersRead, cancelSource.Token).GetAwaiter().GetResult())
+            {
+                response.EnsureSuccessStatusCode();
+                using (Stream input = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
+                using (FileStream output = File.Create(staged))
+                {
+                    input.CopyToAsync(output, 81920, cancelSource.Token).GetAwaiter().GetResult();
+                }
+            }
+            if (new FileInfo(staged).Length != f.size || Engine.Hash(staged) != f.sha256)
+            {
+                File.Delete(staged);
+                throw new Exception("Downloaded update file is damaged: " + f.path);
+            }
+        }
+        Engine.Atomic(Path.Combine(Engine.State(root), "pending.json"), raw);
+        return changes;
     }
 
     /// <summary>

@@ -219,8 +219,9 @@ public partial class Launcher : Window
         // on screen.
         Loaded += OnLoaded;
         // The periodic check is skipped while an update runs (busy) or once one has finished
-        // (ready), so checks never overlap and a completed update is not re-run.
-        timer = new DispatcherTimer{Interval=TimeSpan.FromMinutes(2)}; timer.Tick += async delegate { if (!busy && !ready) await Check(false, false); }; timer.Start();
+        // (ready), so checks never overlap and a completed update is not re-run; while ready, Poll
+        // refreshes the dashboard and looks for a newer signed release.
+        timer = new DispatcherTimer{Interval=TimeSpan.FromMinutes(2)}; timer.Tick += async delegate { if (!busy && !ready) await Check(false, false); }; timer.Tick += Poll; timer.Start();
     }
     private Image Skin(string resource,double w,double h){
         var img=new Image{Width=w,Height=h,Stretch=Stretch.Fill};
