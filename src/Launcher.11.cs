@@ -195,8 +195,10 @@ public partial class Launcher : Window
                     window.Content = part;
                 };
         // Every redraw of the companion, from here or from the launcher's flows, goes through this
-        // layout, which lays out the window once now so it has content when shown.
-        compRelayout = dashRender = layout;
+        // layout, which lays out the window once now so it has content when shown. Data refreshes
+        // (dashRender) leave a held login or register page alone.
+        compRelayout = layout;
+        dashRender = delegate { if (!HoldLayout) layout(); };
         layout();
         int tick = 0;
         dashClock.Tick += (o, e) => {

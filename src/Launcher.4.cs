@@ -85,9 +85,10 @@ public partial class Launcher : Window
         dashClock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         int tick = 0;
         dashClock.Tick += delegate {
-            // This one-second timer redraws only every 15th tick, so about every 15 seconds.
-            // Between those, the countdown text stays as last built.
-            if (++tick % 15 == 0) { ScanClients(); compRelayout(); }
+            // This one-second timer redraws only every 15th tick, so about every 15 seconds, and not
+            // while the login or register page holds typed input. Between those, the countdown
+            // text stays as last built.
+            if (++tick % 15 == 0) { ScanClients(); if (!HoldLayout) compRelayout(); }
         };
 
         compPoll = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
