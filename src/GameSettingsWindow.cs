@@ -62,7 +62,7 @@ public sealed class GameSettingsWindow : Window {
         BitmapCacheOption.OnLoad).Frames.OrderBy(f => f.PixelWidth).Last();
         var img = new Image { Source=frame,Width=30,Height=30,Margin=new Thickness(0,0,10,5) }; RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.HighQuality);
         left.Children.Add(img); } }
-    var heading = new StackPanel(); heading.Children.Add(Text("GALDEDOR",9,"#AAA2CA","Segoe UI"));
+    var heading = new StackPanel(); heading.Children.Add(Text("EMPYREANMU",9,"#AAA2CA","Segoe UI"));
     heading.Children.Add(Text("Game settings",20,"#EAE4F5","Georgia")); left.Children.Add(heading);
     top.Children.Add(left); var close = Button("×",false); close.Width=26; close.Height=26; close.FontSize=21; close.Padding=new Thickness(0);
     Grid.SetColumn(close,1); top.Children.Add(close); close.Click += (o,e)=>Close(); AutomationProperties.SetName(close,"Close settings");

@@ -137,11 +137,14 @@ public partial class Launcher : Window
                 ? "Verifying all game files"
                 : "Checking signed updates", 0);
             List<Payload> changes = await Task.Run(() => Changes(raw, repair));
-            // Deletions listed in the catalog count only when they are not protected and still on
-            // disk; a catalog that lists only protected or missing paths still counts as up to date.
+            // Deletions listed in the catalog count only when they are not protected, still on disk
+            // and managed by the installed catalog, as Install deletes only those; a catalog that
+            // lists nothing else still counts as up to date.
             String[] deletions = Engine.Verify(raw, Engine.Version(root), false).remove;
+            Manifest previous = null; try { previous = Engine.Previous(root); } catch { }
             if (changes.Count <= 0 &&
-                (deletions == null || !deletions.Any(item => !Protected(item) && SafeFileExists(item))))
+                (deletions == null || !deletions.Any(item => !Protected(item) && SafeFileExists(item) &&
+                    previous != null && previous.files.Any(f => string.Equals(f.path, item, StringComparison.OrdinalIgnoreCase)))))
             {
                 Manifest manifest = Engine.Verify(raw, Engine.Version(root), false);
                 // The catalog is saved before the version file, so a recorded version always has a

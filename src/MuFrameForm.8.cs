@@ -192,7 +192,7 @@ internal sealed partial class MuFrameForm : Form
         try
         {
             string path = HeroFile(who, front);
-            if (File.Exists(path)) using (var fs = File.OpenRead(path)) img = new Bitmap(Image.FromStream(fs));
+            if (File.Exists(path)) using (var fs = File.OpenRead(path)) using (var src = Image.FromStream(fs)) img = new Bitmap(src);
         }
         catch (Exception ex) { MuFrame.Log(root, "frame: hero picture " + who + " failed " + ex.Message); }
         return img;
