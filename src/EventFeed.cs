@@ -12,7 +12,7 @@ public sealed class EventFeed
     // Throws on a body that is not a schedule, so a bad response never replaces the cache.
     public static EventFeed Parse(string raw)
     {
-        var feed = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<EventFeed>(raw);
+        var feed = Engine.Json.Deserialize<EventFeed>(raw);
         if (feed == null || feed.events == null) throw new FormatException("Not an event schedule");
         foreach (var e in feed.events)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 
 // A running game client (main.exe) as the companion sees it: its game window, the in-world state
@@ -18,11 +17,6 @@ public class GameClient
 
 public static class GameClientScan
 {
-    [DllImport("user32.dll")] static extern bool IsIconic(IntPtr hwnd);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "GetWindowTextW")] static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int max);
-    [DllImport("user32.dll", EntryPoint = "GetWindowLongW")] static extern int GetWindowLong(IntPtr hwnd, int index);
-    const int GWL_STYLE = -16, WS_CAPTION = 0x00C00000;
-
     // The running main.exe clients in pid order, so the order (and the first in-world client)
     // stays the same from scan to scan. A client that exits during the scan is left out.
     public static List<GameClient> Scan()
@@ -38,7 +32,7 @@ public static class GameClientScan
                     IntPtr h = MuFrame.FindGameWindow(p.Id);
                     var c = new GameClient { Pid = p.Id, Window = h != IntPtr.Zero ? h : p.MainWindowHandle };
                     var title = new StringBuilder(256);
-                    if (c.Window != IntPtr.Zero) GetWindowText(c.Window, title, title.Capacity);
+                    if (c.Window != IntPtr.Zero) MuFrameNative.GetWindowText(c.Window, title, title.Capacity);
                     MuFrameStatus s = MuFrameStatus.FromTitle(title.ToString());
                     if (s != null && s.InWorld)
                     {
@@ -47,11 +41,11 @@ public static class GameClientScan
                     }
                     if (c.Window != IntPtr.Zero)
                     {
-                        c.Minimized = IsIconic(c.Window);
+                        c.Minimized = MuFrameNative.IsIconic(c.Window);
                         // Fullscreen: no caption, and the window covers its whole monitor (a framed
                         // game has no caption either, but keeps its window size).
                         CompanionNative.RECT r; CompanionNative.MONITORINFOEX mi;
-                        c.Fullscreen = !c.Minimized && (GetWindowLong(c.Window, GWL_STYLE) & WS_CAPTION) != WS_CAPTION
+                        c.Fullscreen = !c.Minimized && (MuFrameNative.Style(c.Window) & MuFrameNative.WS_CAPTION) != MuFrameNative.WS_CAPTION
                             && CompanionNative.GetWindowRect(c.Window, out r)
                             && CompanionNative.Info(CompanionNative.MonitorFromWindow(c.Window, 2u), out mi)   // MONITOR_DEFAULTTONEAREST
                             && r.Left <= mi.rcMonitor.Left && r.Top <= mi.rcMonitor.Top

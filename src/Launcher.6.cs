@@ -314,10 +314,8 @@ public partial class Launcher : Window
     void StyleCompanion(Window w)
     {
         IntPtr hwnd = CompHandle(w);
-        if (hwnd != IntPtr.Zero) SetWindowLong(hwnd, -16, GetWindowLong(hwnd, -16) | 0x00020000);   // GWL_STYLE, WS_MINIMIZEBOX
+        if (hwnd != IntPtr.Zero) MuFrameNative.SetWindowLongPtr(hwnd, MuFrameNative.GWL_STYLE, new IntPtr(unchecked((int)(MuFrameNative.Style(hwnd) | 0x00020000))));   // WS_MINIMIZEBOX
     }
-    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int GetWindowLong(IntPtr hwnd, int index);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] static extern int SetWindowLong(IntPtr hwnd, int index, int value);
     public void DockCompanion(Window w)
     {
         // compDocking guards against re-entry. Setting Topmost or moving the window can raise

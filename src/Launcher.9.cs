@@ -251,8 +251,8 @@ public partial class Launcher : Window
     private bool Protected(string path)
     {
         string p = (path ?? "").Replace('\\', '/');
-        return p.Equals("LauncherOption.if", StringComparison.OrdinalIgnoreCase)
-            || p.Equals("Data/Sound/Option.ini", StringComparison.OrdinalIgnoreCase)
+        return GameOptions.Target(p)
+            || p.Equals(SoundPreferences.LocalPath, StringComparison.OrdinalIgnoreCase)
             || p.StartsWith(".empyrean/", StringComparison.OrdinalIgnoreCase);
     }
 

@@ -211,6 +211,14 @@ internal sealed partial class MuFrameForm : Form
         if (side <= 0) return Rectangle.Empty;
         return new Rectangle(o.X + cr.R / 2 - side / 2, o.Y + cr.B / 2 - side / 2, side, side);
     }
+    // Written beside and moved into place, so a reader never sees half a picture.
+    private static void SavePicture(Bitmap bmp, string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        bmp.Save(path + ".tmp", ImageFormat.Png);
+        if (File.Exists(path)) File.Delete(path);
+        File.Move(path + ".tmp", path);
+    }
     private static Bitmap Grab(Rectangle r)
     {
         var bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
@@ -234,13 +242,7 @@ internal sealed partial class MuFrameForm : Form
             new Thread(delegate () {
                 try
                 {
-                    using (var bmp = Grab(area))
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        bmp.Save(path + ".tmp", ImageFormat.Png);
-                        if (File.Exists(path)) File.Delete(path);
-                        File.Move(path + ".tmp", path);
-                    }
+                    using (var bmp = Grab(area)) SavePicture(bmp, path);
                     MuFrame.Log(root, "frame: hero shot " + who);
                     try { BeginInvoke((Action)delegate { heroShotFor = null; Invalidate(new Rectangle(0, 0, Width, TOP)); }); } catch { }
                 }
@@ -288,11 +290,7 @@ internal sealed partial class MuFrameForm : Form
         try
         {
             if (string.IsNullOrEmpty(character) || (DateTime.UtcNow - pendingFrontAt).TotalSeconds > 60) return;
-            string path = HeroFile(character, true);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            shot.Save(path + ".tmp", ImageFormat.Png);
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(path + ".tmp", path);
+            SavePicture(shot, HeroFile(character, true));
             heroFrontFor = null;
             MuFrame.Log(root, "frame: front picture " + character);
         }

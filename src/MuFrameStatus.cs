@@ -11,16 +11,13 @@ public class MuFrameStatus
     public int? X, Y;
     public int Level, MasterLevel, Resets;
 
-    static readonly System.Web.Script.Serialization.JavaScriptSerializer Json =
-        new System.Web.Script.Serialization.JavaScriptSerializer();
-
     public static string StatusPath(string root)
     { return Path.Combine(root, ".empyrean", "frame-status.json"); }
 
     // Null when the file is missing or unreadable. Never throws: the frame reads it in its tick.
     public static MuFrameStatus Read(string root)
     {
-        try { return Json.Deserialize<MuFrameStatus>(File.ReadAllText(StatusPath(root))); }
+        try { return Engine.Json.Deserialize<MuFrameStatus>(File.ReadAllText(StatusPath(root))); }
         catch { return null; }
     }
 
@@ -28,7 +25,7 @@ public class MuFrameStatus
     // they never affect the launcher's poll.
     public static void Write(string root, MuFrameStatus s)
     {
-        try { Engine.Atomic(StatusPath(root), Json.Serialize(s)); }
+        try { Engine.Atomic(StatusPath(root), Engine.Json.Serialize(s)); }
         catch { }
     }
 
