@@ -125,7 +125,7 @@ public static class Engine
     {
         var m = Verify(json, Version(root), false); var state = State(root);
         if (File.Exists(Path.Combine(state, "journal.json"))) Recover(root);
-        var cache = Cache(root); Manifest prev = null; try { prev = Previous(root); } catch { }
+        var cache = Cache(root); var prev = Previous(root);
         var staging = Path.Combine(state, "staging"); var work = new List<Payload>(); var removals = new List<string>();
         foreach (var f in m.files)
         {
@@ -140,7 +140,7 @@ public static class Engine
         // player's own option files are never deleted.
         foreach (var p in m.remove ?? new string[0])
         {
-            var target = Safe(root, p); var old = prev == null || prev.files == null ? null : prev.files.FirstOrDefault(x => string.Equals(x.path, p, StringComparison.OrdinalIgnoreCase));
+            var target = Safe(root, p); var old = prev == null ? null : prev.files.FirstOrDefault(x => string.Equals(x.path, p, StringComparison.OrdinalIgnoreCase));
             if (!File.Exists(target) || old == null || GameOptions.Target(p) || string.Equals(p, SoundPreferences.LocalPath, StringComparison.OrdinalIgnoreCase)) continue;
             if (!Cached(target, old, cache) && Hash(target) != old.sha256) throw new InvalidDataException("A file the update would delete was modified; it was left in place: " + p);
             removals.Add(p);

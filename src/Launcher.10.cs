@@ -118,7 +118,7 @@ public partial class Launcher : Window
         Action Refresh=async delegate{if(RenderOnly){stamp.Text="REVIEW ONLY • SAMPLE DATA";return;}await load();};
         var dashServer=ScreenHit(panel,"",581,707,248,82,Refresh,true);dashServer.ToolTip="Refresh server snapshot";
         // The account screen is closed before the game starts.
-        ScreenHit(panel,"",836,707,248,82,async delegate{if(RenderOnly){stamp.Text="REVIEW ONLY • Game launch is disabled.";return;}CloseAccount();Launch();},true);
+        ScreenHit(panel,"",836,707,248,82,delegate{if(RenderOnly){stamp.Text="REVIEW ONLY • Game launch is disabled.";return;}CloseAccount();Launch();},true);
         Button dashOut=null;dashOut=ScreenHit(panel,"",62,97,66,30,async delegate{if(RenderOnly){accountClient.Username=null;OpenAccount(false);return;}try{await accountClient.Post("/api/logout",new {});CloseAccount();OpenAccount(false);}catch{stamp.Text="Sign-out unavailable. Try again shortly.";}},false);dashOut.ToolTip="Sign out";
         // The first tick fires 1.5 s after the initial load, then the interval becomes 5 s. The
         // timer stops itself once accountPanel no longer matches ownerPanel, so a replaced

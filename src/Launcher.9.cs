@@ -141,7 +141,7 @@ public partial class Launcher : Window
             // and managed by the installed catalog, as Install deletes only those; a catalog that
             // lists nothing else still counts as up to date.
             String[] deletions = Engine.Verify(raw, Engine.Version(root), false).remove;
-            Manifest previous = null; try { previous = Engine.Previous(root); } catch { }
+            Manifest previous = Engine.Previous(root);
             if (changes.Count <= 0 &&
                 (deletions == null || !deletions.Any(item => !Protected(item) && SafeFileExists(item) &&
                     previous != null && previous.files.Any(f => string.Equals(f.path, item, StringComparison.OrdinalIgnoreCase)))))
@@ -245,15 +245,13 @@ public partial class Launcher : Window
     }
 
     /// <summary>
-    /// User-owned files that a catalog's removals never touch: the game's option file, the sound
-    /// options and the launcher's own state folder.
+    /// User-owned files that a catalog's removals never touch: the game's option file and the sound
+    /// options.
     /// </summary>
     private bool Protected(string path)
     {
-        string p = (path ?? "").Replace('\\', '/');
-        return GameOptions.Target(p)
-            || p.Equals(SoundPreferences.LocalPath, StringComparison.OrdinalIgnoreCase)
-            || p.StartsWith(".empyrean/", StringComparison.OrdinalIgnoreCase);
+        return GameOptions.Target(path)
+            || path.Equals(SoundPreferences.LocalPath, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -65,7 +65,8 @@ internal sealed partial class MuFrameForm : Form {
         if (btnMin.Contains(e.Location)) { MuFrameNative.ShowWindowAsync(game, MuFrameNative.SW_MINIMIZE); return; }
         if (HitBar(e.Location) != null) return;
         // Dragging starts only in the top strip and never while a release is still pending. Clicks
-        // on bar buttons are excluded before this point so they do not start a drag.
+        // on bar buttons and on the hero chip (a portrait retake, in OnUp) do not start a drag.
+        if (inWorld && Stone && heroChip.Contains(e.Location)) return;
         if (e.Y < TOP && !releasing) BeginDrag(e.Location);
     }
     private void OnUp(object s, MouseEventArgs e) {

@@ -11,8 +11,7 @@ public class MuFrameStatus
     public int? X, Y;
     public int Level, MasterLevel, Resets;
 
-    public static string StatusPath(string root)
-    { return Path.Combine(root, ".empyrean", "frame-status.json"); }
+    public static string StatusPath(string root) { return Path.Combine(root, ".empyrean", "frame-status.json"); }
 
     // Null when the file is missing or unreadable. Never throws: the frame reads it in its tick.
     public static MuFrameStatus Read(string root)
@@ -21,13 +20,8 @@ public class MuFrameStatus
         catch { return null; }
     }
 
-    // Written atomically, so the frame never reads half a file. Failures are swallowed so that
-    // they never affect the launcher's poll.
-    public static void Write(string root, MuFrameStatus s)
-    {
-        try { Engine.Atomic(StatusPath(root), Engine.Json.Serialize(s)); }
-        catch { }
-    }
+    // Written atomically, so the frame never reads half a file.
+    public static void Write(string root, MuFrameStatus s) { Engine.Atomic(StatusPath(root), Engine.Json.Serialize(s)); }
 
     // The in-world title reads "<name> - Name: [Hero] Level: [400] Master Level: [1400] Resets: [70]"
     // (Master Level and Resets optional); the bare title means login or character select. Null when

@@ -52,7 +52,7 @@ public static class SoundPreferences
         // An existing settings file is never replaced.
         if (File.Exists(target)) return false;
         var manifest = Engine.Previous(root);
-        var owned = manifest == null || manifest.files == null ? null : manifest.files.FirstOrDefault(f => f.path.Equals(DefaultPath, StringComparison.OrdinalIgnoreCase));
+        var owned = manifest == null ? null : manifest.files.FirstOrDefault(f => f.path.Equals(DefaultPath, StringComparison.OrdinalIgnoreCase));
         string defaultPath = Engine.Safe(root, DefaultPath, true);
         // Size and hash must both match the previous manifest entry before the bytes are read or
         // parsed.

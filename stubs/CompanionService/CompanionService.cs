@@ -115,16 +115,15 @@ public sealed class CompanionService : IDisposable {
             { "jewel_bank", new Dictionary<string, object> { { "bless", bank(7181) }, { "soul", bank(7182) } } }, { "jewels", jewels } };
     }
 
-    // /me/warehouse: items of the 2 pages of 8 x 15 cells (at most 240); slot counts cells page by
-    // page, and lines[0] is the item name ahead of its tooltip lines.
+    // /me/warehouse: items of the 2 pages of 8 x 15 cells (at most 240); lines[0] is the item name
+    // ahead of its tooltip lines.
     static object Warehouse(Dictionary<string, object> a) {
         var wh = (Dictionary<string, object>)a["warehouse"];
         var items = List(wh["items"]).Take(240).Select(it => {
             var i = new Dictionary<string, object>(it);
-            i["slot"] = (int)it["page"] * 120 + (int)it["y"] * 8 + (int)it["x"];
             i["lines"] = new[] { (string)it["name"] }.Concat(((IEnumerable)it["lines"]).Cast<string>()).ToArray();
             return i;
         }).ToList();
-        return new Dictionary<string, object> { { "account", a["account"] }, { "record_size", 32 }, { "pages", wh["pages"] }, { "read_at", Now() }, { "items", items } };
+        return new Dictionary<string, object> { { "account", a["account"] }, { "pages", wh["pages"] }, { "items", items } };
     }
 }

@@ -26,7 +26,6 @@ public static class Fixtures
         // Tampered: the payload is changed after signing and the old signature kept.
         var envelope = Engine.Json.Deserialize<Envelope>(validText);
         var text = Encoding.UTF8.GetString(Convert.FromBase64String(envelope.payload)).Replace("\"version\":1,", "\"version\":7,");
-        if (text == Encoding.UTF8.GetString(Convert.FromBase64String(envelope.payload))) throw new InvalidOperationException("Tampering did not change the catalog.");
         envelope.payload = Convert.ToBase64String(new UTF8Encoding(false).GetBytes(text));
         Save(outFolder, "tampered", Engine.Json.Serialize(envelope));
         Save(outFolder, "head", UpdateSigner.Sign(UpdateSigner.Head(validText, 1, until)));

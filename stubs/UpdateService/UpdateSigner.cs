@@ -46,11 +46,11 @@ public static class UpdateSigner
     {
         return new ReleaseHead { schema = 1, version = version, expires = Expires(expiresUtc), manifestSha256 = Engine.Digest(catalogText) };
     }
-    /// <summary>Writes manifest.json, release.json and payload/ for a client folder; returns the catalog text.</summary>
-    public static string Publish(string clientFolder, string outFolder, long version, double daysValid)
+    /// <summary>Writes manifest.json, release.json and payload/ for a client folder, with remove as the catalog's managed deletes; returns the catalog text.</summary>
+    public static string Publish(string clientFolder, string outFolder, long version, double daysValid, params string[] remove)
     {
         Directory.CreateDirectory(outFolder); var until = DateTime.UtcNow.AddDays(daysValid);
-        var catalog = Sign(Catalog(clientFolder, version, until, Path.Combine(outFolder, "payload")));
+        var catalog = Sign(Catalog(clientFolder, version, until, Path.Combine(outFolder, "payload"), remove));
         File.WriteAllText(Path.Combine(outFolder, "manifest.json"), catalog);
         File.WriteAllText(Path.Combine(outFolder, "release.json"), Sign(Head(catalog, version, until)));
         return catalog;
