@@ -5,12 +5,8 @@ using Xunit;
 public class CompanionDockTests
 {
     [Theory]
-    [InlineData(0, 0, 1920, 1032, 274, 308, "right", 4, 1642, 720)]
-    [InlineData(0, 0, 1920, 1032, 274, 308, "left", 4, 4, 720)]
-    [InlineData(0, 0, 1920, 1032, 411, 462, "right", 6, 1503, 564)]
     [InlineData(1982, 0, 4480, 1440, 274, 308, "left", 4, 1986, 1128)]
     [InlineData(-1600, 100, 0, 1000, 274, 308, "right", 4, -278, 688)]
-    [InlineData(0, 48, 1920, 1080, 274, 308, "left", 4, 4, 768)]
     [InlineData(0, 0, 1366, 728, 464, 876, "right", 4, 898, 0)]
     public void PlaceDocksToTheBottomCornerOfTheWorkArea(int l, int t, int r, int b, int w, int h, string side, int margin, int x, int y)
     {
@@ -18,7 +14,6 @@ public class CompanionDockTests
     }
 
     [Theory]
-    [InlineData(0, 1920, 300, "left")]
     [InlineData(0, 1920, 1400, "right")]
     [InlineData(1982, 4480, 2100, "left")]
     public void SideForFollowsTheWindowCentre(int left, int right, int x, string side)

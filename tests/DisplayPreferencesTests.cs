@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -43,21 +44,37 @@ public class DisplayPreferencesTests
     [Fact]
     public void SavingAChoiceWritesTheOptionFileRegistryAndPreference()
     {
-        using (var r = new DisplayRoot())
+        // Mono has no EnumDisplaySettings, so the driver's mode list behind the calibration
+        // context is given through its seam.
+        var seam = typeof(MuNativeDisplayCalibration).GetField("contextModes", BindingFlags.NonPublic | BindingFlags.Static);
+        var driver = seam.GetValue(null);
+        seam.SetValue(null, (Func<bool, List<CalibrationRawMode>>)(remoteModes => new List<CalibrationRawMode> { new CalibrationRawMode(0, 1280, 720, 60, 0, 32) }));
+        try
         {
-            var reg = new FakeRegistry();
-            DisplayPreferences.SaveSelected(r.Path, Local(1280, 720), false, false, reg, false);
-            Assert.Equal(0, r.Options.WindowMode);
-            Assert.Equal(3, reg.Read("DisplayDeviceModeIndex"));
-            Assert.Equal(1, reg.Read("FullScreenMode"));
-            var saved = DisplayPreferences.Read(r.Path);
-            Assert.True(saved.Width == 1280 && saved.Height == 720 && !saved.Windowed && saved.DesktopHint == 3);
-            // A remote choice writes only the remote index and the window mode.
-            var remote = MuDisplayModes.RemoteList().Single(m => m.Width == 1440);
-            DisplayPreferences.SaveSelected(r.Path, remote, true, true, reg, false);
-            Assert.True(r.Options.RemoteIndex == 6 && r.Options.DesktopIndex == 3 && r.Options.WindowMode == 1);
-            Assert.Equal(0, reg.Read("FullScreenMode"));
+            using (var r = new DisplayRoot())
+            {
+                // The mapping as VERIFY MODE records it: main.exe from the installed signed catalog,
+                // and a profile row of this client's context giving 1280x720 fullscreen index 5.
+                r.Write("client/main.exe", "client build");
+                r.Write("client/LauncherOption.if", MuOptionDocumentTests.Sample);
+                Engine.Install(r.Path, UpdateSigner.Sign(UpdateSigner.Catalog(r.File("client"), 1, DateTime.UtcNow.AddDays(1), System.IO.Path.Combine(Engine.State(r.Path), "staging"))));
+                var context = MuNativeDisplayCalibration.Context(r.Path, 1280, 720, false, false);
+                r.Write(MuNativeDisplayCalibration.ProfilePath, Engine.Json.Serialize(new NativeProfileFile { Profiles = new[] { new NativeProfileRow { MainSha256 = context.MainSha256, ModeFingerprint = context.ModeFingerprint, Width = 1280, Height = 720, NativeIndex = 5, MeasuredAtUtc = DateTime.UtcNow.ToString("o") } } }));
+                var reg = new FakeRegistry();
+                DisplayPreferences.SaveSelected(r.Path, Local(1280, 720), false, false, reg, false);
+                Assert.True(r.Options.DesktopIndex == 5 && r.Options.WindowMode == 0);
+                Assert.Equal(5, reg.Read("DisplayDeviceModeIndex"));
+                Assert.Equal(1, reg.Read("FullScreenMode"));
+                var saved = DisplayPreferences.Read(r.Path);
+                Assert.True(saved.Width == 1280 && saved.Height == 720 && !saved.Windowed && saved.DesktopHint == 5);
+                // A remote choice writes only the remote index and the window mode.
+                var remote = MuDisplayModes.RemoteList().Single(m => m.Width == 1440);
+                DisplayPreferences.SaveSelected(r.Path, remote, true, true, reg, false);
+                Assert.True(r.Options.RemoteIndex == 6 && r.Options.DesktopIndex == 5 && r.Options.WindowMode == 1);
+                Assert.Equal(0, reg.Read("FullScreenMode"));
+            }
         }
+        finally { seam.SetValue(null, driver); }
     }
 
     [Fact]

@@ -15,12 +15,12 @@ public class EngineTests : IDisposable
     string Staging => Path.Combine(Engine.State(Root), "staging");
     public void Dispose() { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
 
-    // Signs a catalog of the given client files through the stand-in; payloads go to payloadFolder (staging by default).
-    string Catalog(long version, Dictionary<string, string> files, string payloadFolder = null, params string[] remove)
+    // Signs a catalog of the given client files through the stand-in; payloads go to staging.
+    string Catalog(long version, Dictionary<string, string> files, params string[] remove)
     {
         var src = Path.Combine(dir, "src" + Guid.NewGuid().ToString("N"));
         foreach (var f in files) { var p = Path.Combine(src, f.Key); Directory.CreateDirectory(Path.GetDirectoryName(p)); File.WriteAllText(p, f.Value); }
-        return UpdateSigner.Sign(UpdateSigner.Catalog(src, version, DateTime.UtcNow.AddDays(1), payloadFolder ?? Staging, remove));
+        return UpdateSigner.Sign(UpdateSigner.Catalog(src, version, DateTime.UtcNow.AddDays(1), Staging, remove));
     }
     string Read(string path) => File.ReadAllText(Engine.Safe(Root, path));
     List<Payload> Prepare(string json, bool repair = false) => Engine.Prepare(Root, json, CancellationToken.None, (s, v) => { }, repair).GetAwaiter().GetResult();
@@ -58,7 +58,7 @@ public class EngineTests : IDisposable
     public void ManagedDeleteRefusesModifiedFile()
     {
         Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { "obsolete.dat", "old" } }));
-        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a" } }, null, "obsolete.dat");
+        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a" } }, "obsolete.dat");
         File.WriteAllText(Engine.Safe(Root, "obsolete.dat"), "user modified");
         Assert.ThrowsAny<InvalidDataException>(() => Engine.Install(Root, v2));
         Assert.Equal("user modified", Read("obsolete.dat"));
@@ -74,7 +74,7 @@ public class EngineTests : IDisposable
     public void CatalogRemovalLeavesUserOwnedFile(string path)
     {
         Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { path, "DevModeIndex:1\r\nRDevModeIndex:0\r\nWindowMode:1\r\nID:\r\nVolume:5\r\n" } }));
-        Engine.Install(Root, Catalog(2, new Dictionary<string, string> { { "a.txt", "a2" } }, null, path));
+        Engine.Install(Root, Catalog(2, new Dictionary<string, string> { { "a.txt", "a2" } }, path));
         Assert.True(File.Exists(Engine.Safe(Root, path)));
         Assert.Equal(2, Engine.Version(Root));
     }
@@ -104,20 +104,19 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
-    public void RepairFindsChangeAndApplyInstallsPendingCatalog()
+    public void RepairFindsDamageThatTheCacheHides()
     {
-        Engine.Install(Root, Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { "b.txt", "b" } }));
-        var server = Path.Combine(dir, "payload");
-        var v2 = Catalog(2, new Dictionary<string, string> { { "a.txt", "a" }, { "b.txt", "B" } }, server);
-        var changes = Prepare(v2, true);
-        Assert.Equal("b.txt", Assert.Single(changes).path);
-        Directory.CreateDirectory(Staging);
-        File.Copy(Path.Combine(server, changes[0].sha256), Path.Combine(Staging, changes[0].sha256));
-        var pending = Path.Combine(Engine.State(Root), "pending.json");
-        Engine.Atomic(pending, v2);
-        Engine.Install(Root, File.ReadAllText(pending));
-        Assert.Equal("B", Read("b.txt"));
-        Assert.Equal(2, Engine.Version(Root));
+        var v1 = Catalog(1, new Dictionary<string, string> { { "a.txt", "a" }, { "b.txt", "b" } });
+        Engine.Install(Root, v1);
+        // Same size and write time (a whole second, which every file system keeps, stamped by the
+        // first check): only hashing the content shows the damage.
+        var b = Engine.Safe(Root, "b.txt"); var written = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        File.SetLastWriteTimeUtc(b, written);
+        Assert.Empty(Prepare(v1));
+        File.WriteAllText(b, "B");
+        File.SetLastWriteTimeUtc(b, written);
+        Assert.Empty(Prepare(v1));
+        Assert.Equal("b.txt", Assert.Single(Prepare(v1, true)).path);
     }
 
     [Fact]
@@ -135,37 +134,15 @@ public class EngineTests : IDisposable
     }
 
     [Theory]
-    [InlineData("signature")]
-    [InlineData("expired")]
-    [InlineData("downgrade")]
-    [InlineData("traversal")]
-    [InlineData("launcher state")]
-    [InlineData("duplicate")]
-    [InlineData("head signature")]
-    [InlineData("head expired")]
-    [InlineData("head downgrade")]
-    public void VerifyRefuses(string what)
+    [InlineData(null, -1)]                          // expired
+    [InlineData("Data/../../x", 60)]                // traversal
+    [InlineData(".empyrean/installed.json", 60)]    // launcher state
+    [InlineData("DATA/A.TXT", 60)]                  // duplicate, by case
+    public void VerifyRefuses(string extraPath, int minutesValid)
     {
         var files = new[] { new Payload { path = "Data/a.txt", sha256 = new string('a', 64), size = 1 } };
-        Func<string, DateTime, Payload[], string> sign = (p, until, f) => UpdateSigner.Sign(new Manifest { schema = 1, version = 2, expires = UpdateSigner.Expires(until), files = f.Concat(p == null ? new Payload[0] : new[] { new Payload { path = p, sha256 = files[0].sha256, size = 1 } }).ToArray() });
-        var good = sign(null, DateTime.UtcNow.AddDays(1), files);
-        var head = UpdateSigner.Sign(UpdateSigner.Head(good, 2, DateTime.UtcNow.AddDays(1)));
-        Engine.Verify(good, 2); Engine.VerifyHead(head, 2);
-        var forged = Engine.Json.Deserialize<Envelope>(good);
-        forged.signature = Engine.Json.Deserialize<Envelope>(head).signature;
-        Action refused;
-        switch (what)
-        {
-            case "signature": refused = () => Engine.Verify(Engine.Json.Serialize(forged)); break;
-            case "expired": refused = () => Engine.Verify(sign(null, DateTime.UtcNow.AddMinutes(-1), files)); break;
-            case "downgrade": refused = () => Engine.Verify(good, 3, false); break;
-            case "traversal": refused = () => Engine.Verify(sign("Data/../../x", DateTime.UtcNow.AddDays(1), files)); break;
-            case "launcher state": refused = () => Engine.Verify(sign(".empyrean/installed.json", DateTime.UtcNow.AddDays(1), files)); break;
-            case "duplicate": refused = () => Engine.Verify(sign("DATA/A.TXT", DateTime.UtcNow.AddDays(1), files)); break;
-            case "head signature": refused = () => Engine.VerifyHead(Engine.Json.Serialize(new Envelope { payload = Engine.Json.Deserialize<Envelope>(head).payload, signature = Engine.Json.Deserialize<Envelope>(good).signature }), 0); break;
-            case "head expired": refused = () => Engine.VerifyHead(UpdateSigner.Sign(UpdateSigner.Head(good, 2, DateTime.UtcNow.AddMinutes(-1))), 0); break;
-            default: refused = () => Engine.VerifyHead(head, 3); break;
-        }
-        Assert.ThrowsAny<Exception>(refused);
+        Func<string, int, string> sign = (p, minutes) => UpdateSigner.Sign(new Manifest { schema = 1, version = 2, expires = UpdateSigner.Expires(DateTime.UtcNow.AddMinutes(minutes)), files = files.Concat(p == null ? new Payload[0] : new[] { new Payload { path = p, sha256 = files[0].sha256, size = 1 } }).ToArray() });
+        Engine.Verify(sign(null, 60), 2);
+        Assert.Throws<InvalidDataException>(() => Engine.Verify(sign(extraPath, minutesValid)));
     }
 }

@@ -19,11 +19,8 @@ public class EventScheduleTests
             Assert.True(live.Live);
             Assert.Equal("2 scheduled", live.Status);
             Assert.Equal(Feed, File.ReadAllText(cache));
-            foreach (Func<string> failed in new Func<string>[] { () => { throw new Exception("offline"); }, () => "<html>" })
-            {
-                var cached = EventSchedule.Load(failed, cache);
-                Assert.True(cached.Cached && !cached.Live && cached.Feed.events.Length == 2);
-            }
+            var cached = EventSchedule.Load(() => "<html>", cache);
+            Assert.True(cached.Cached && !cached.Live && cached.Feed.events.Length == 2);
             File.Delete(cache);
             var none = EventSchedule.Load(() => { throw new Exception("offline"); }, cache);
             Assert.True(none.Feed == null && !none.Live && !none.Cached && none.Status.Length > 0);

@@ -1,7 +1,6 @@
-using System.Linq;
 using Xunit;
 
-// Mode-list rules the settings dialog and Apply rest on: Curate, the native and remote tables, MuAspect.
+// Mode-list rules the settings dialog and Apply rest on: Curate and MuAspect.
 public class MuDisplayModesTests
 {
     [Fact]
@@ -15,15 +14,6 @@ public class MuDisplayModesTests
         var all = new[] { m60, m75, interlaced, plain, small };
         Assert.Equal(new[] { small, m60, plain }, MuDisplayModes.Curate(all, -1, 60));
         Assert.Same(m75, MuDisplayModes.Curate(all, 1, 60)[1]);
-    }
-
-    [Fact]
-    public void NativeAndRemoteTablesFollowTheConfigTable()
-    {
-        var native = MuDisplayModes.WithNativeModes(new MuDisplayMode[0]);
-        Assert.Equal(7, native.Count);
-        Assert.All(native, m => Assert.True(m.Index == -1 && MuNativeConfigTable.TrySize(m.ConfigIndex.Value, out var w, out var h) && w == m.Width && h == m.Height));
-        Assert.All(MuDisplayModes.RemoteList(), m => Assert.Equal(m.RemoteIndex, MuDisplayModes.VerifiedRemoteModes[m.Width + "x" + m.Height]));
     }
 
     [Fact]

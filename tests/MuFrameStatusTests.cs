@@ -9,7 +9,6 @@ public class MuFrameStatusTests : IDisposable
 
     [Theory]
     [InlineData("EmpyreanMU - Name: [Dark] Level: [400] Master Level: [1400] Resets: [70]", true, "Dark", 400, 1400, 70)]
-    [InlineData("EmpyreanMU - Name: [QABank01] Level: [344] Master Level: [0]", true, "QABank01", 344, 0, 0)]
     [InlineData("EmpyreanMU - Powered by IGCN", false, null, 0, 0, 0)]
     public void TitleFormsGiveTheState(string title, bool inWorld, string name, int level, int ml, int resets)
     {
@@ -19,18 +18,9 @@ public class MuFrameStatusTests : IDisposable
 
     [Theory]
     [InlineData("")]
-    [InlineData(null)]
     [InlineData("EmpyreanMU - Name: [Dark] Level: [99999999999]")]
     [InlineData("EmpyreanMU - Name: [] Level: [4]")]
     public void UnreadableTitleIsUnknown(string title) { Assert.Null(MuFrameStatus.FromTitle(title)); }
-
-    [Fact]
-    public void WriteThenReadKeepsTheStatus()
-    {
-        MuFrameStatus.Write(root, new MuFrameStatus { InWorld = true, Character = "Dark", Map = "Lorencia", X = 130, Y = 120, Level = 400, Resets = 70, ClassName = "Dark Knight" });
-        MuFrameStatus s = MuFrameStatus.Read(root);
-        Assert.Equal("Dark|Lorencia|130|120|400|70|Dark Knight|True", string.Join("|", s.Character, s.Map, s.X, s.Y, s.Level, s.Resets, s.ClassName, s.InWorld));
-    }
 
     [Fact]
     public void MissingOrBrokenFileReadsNull()

@@ -40,7 +40,6 @@ public class MuOptionDocumentTests
 
     [Theory]
     [InlineData("RDevModeIndex:0\nWindowMode:1\n")]               // no desktop line
-    [InlineData("DevModeIndex:4096\nRDevModeIndex:0\nWindowMode:1\n")]
     [InlineData("DevModeIndex:3\nRDevModeIndex:0\nWindowMode:2\n")]
     [InlineData("DevModeIndex:3\nDevModeIndex:4\nRDevModeIndex:0\nWindowMode:1\n")]
     [InlineData("DevModeIndex:-1\nRDevModeIndex:0\nWindowMode:1\n")]

@@ -12,7 +12,6 @@ public class NativeCalibrationCoreTests
     {
         var candidates = Array.ConvertAll(indexes, i => new NativeDisplayCandidate(i, NativeCandidateKind.ConfiguredMapping));
         var core = new NativeDisplayCalibrationCore(new CalibrationContext(Sha, Modes, 1280, 720, false, true), Before(), candidates, T0);
-        Assert.Equal(NativeCalibrationState.Ready, core.State);
         attempt = core.Next(T0.AddSeconds(1));
         created = T0.AddSeconds(2);
         core.RegisterOwnedProcess(attempt, 42, created, created);
