@@ -70,7 +70,7 @@ public partial class Launcher : Window
                 if (register) { MessageBox.Show(this, "Account created. Save your deletion PIN securely:\n\n" + Convert.ToString(result["deletionPin"]), "EmpyreanMU • One-time account PIN", MessageBoxButton.OK, MessageBoxImage.Information); OpenAccount(false); } else OpenAccount(false);
             }
             catch(Exception ex) { error.Text = ex is HttpRequestException ? "Connection unavailable. Try again shortly." : ex.Message; error.ToolTip = error.Text; pass.Clear(); confirm.Clear(); }
-            finally { accountBusy=false;user.IsEnabled=pass.IsEnabled=mail.IsEnabled=confirm.IsEnabled=answer.IsEnabled=true; toggle.IsEnabled=true; refresh.IsEnabled=true; }
+            finally { accountBusy=false;user.IsEnabled=pass.IsEnabled=mail.IsEnabled=confirm.IsEnabled=answer.IsEnabled=true; submit.IsEnabled=true; toggle.IsEnabled=true; refresh.IsEnabled=true; }
             // A code is not reused after an attempt; a new one is fetched whether the request
             // succeeded or failed, as long as this screen is still shown.
             if(accountPanel==panel) await getCode();

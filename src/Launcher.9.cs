@@ -137,6 +137,9 @@ public partial class Launcher : Window
                 ? "Verifying all game files"
                 : "Checking signed updates", 0);
             List<Payload> changes = await Task.Run(() => Changes(raw, repair));
+            // A cancel pressed during the catalog download, the file check or the downloads ends
+            // here, before anything is marked ready or handed to the helper.
+            cancelSource.Token.ThrowIfCancellationRequested();
             // Deletions listed in the catalog count only when they are not protected, still on disk
             // and managed by the installed catalog, as Install deletes only those; a catalog that
             // lists nothing else still counts as up to date.

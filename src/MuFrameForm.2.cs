@@ -184,7 +184,7 @@ internal sealed partial class MuFrameForm : Form {
         bool v8 = V8;
         // The backdrop is rebuilt only when the size changes. A style switch at the same size
         // keeps the old image.
-        if (backdrop == null || backdrop.Width != W || backdrop.Height != H) backdrop = v8 ? BackdropV8(W, H) : (stone ? BackdropV7(W, H) : Backdrop(W, H));
+        if (backdrop == null || backdrop.Width != W || backdrop.Height != H) { if (backdrop != null) backdrop.Dispose(); backdrop = v8 ? BackdropV8(W, H) : (stone ? BackdropV7(W, H) : Backdrop(W, H)); }
         Graphics g = e.Graphics;
         g.DrawImageUnscaled(backdrop, 0, 0);
         if (v8 && !Compact) {

@@ -166,7 +166,7 @@ internal sealed partial class MuFrameForm : Form
                         inner.Width, inner.Height * 0.5f);
                 // This restores the caller's clip. The rim below must straddle the octagon's edge
                 // and would be halved if the clip were still set.
-                g.Clip = was;
+                g.Clip = was; was.Dispose();
 
                 using (Pen rim = new Pen(
                     Color.FromArgb(220, 20, 12, 4), 1.2f * S))
@@ -264,10 +264,10 @@ internal sealed partial class MuFrameForm : Form
         {
             using (Font cf = F("Segoe UI Semibold", 10, FontStyle.Regular))
             using (SolidBrush cs = new SolidBrush(Silver))
+            using (StringFormat trim = new StringFormat(StringFormatFlags.NoWrap)
+                    { Trimming = StringTrimming.EllipsisCharacter })
                 g.DrawString(Spaced(heroClass.ToUpperInvariant()), cf, cs,
-                    new RectangleF(tx + Px(1), rankY - Px(2), rowW, Px(13)),
-                    new StringFormat(StringFormatFlags.NoWrap)
-                    { Trimming = StringTrimming.EllipsisCharacter });
+                    new RectangleF(tx + Px(1), rankY - Px(2), rowW, Px(13)), trim);
         }
 
         // stat chips in gilt frames

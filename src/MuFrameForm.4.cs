@@ -26,10 +26,10 @@ internal sealed partial class MuFrameForm : Form
       // The folder wins only when the file exists. Otherwise, or when the variable is unset, the
       // embedded "Portrait.<key>" resource is tried.
       if (!string.IsNullOrEmpty(dir) && File.Exists(Path.Combine(dir, key + ".png")))
-        using (var fs = File.OpenRead(Path.Combine(dir, key + ".png"))) img = new Bitmap(Image.FromStream(fs));
+        using (var fs = File.OpenRead(Path.Combine(dir, key + ".png"))) using (var decoded = Image.FromStream(fs)) img = new Bitmap(decoded);
       else
       using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("Portrait." + key))
-        if (s != null) img = new Bitmap(Image.FromStream(s));   // copy past the stream's lifetime
+        if (s != null) using (var decoded = Image.FromStream(s)) img = new Bitmap(decoded);   // copy past the stream's lifetime
     }
     catch (Exception ex) { MuFrame.Log(root, "frame: portrait " + key + " failed " + ex.Message); }
     // The lookup key is cached even when img is null, so a class with no art is looked up once and
@@ -73,7 +73,8 @@ internal sealed partial class MuFrameForm : Form
 
     using (Font p = F("Palatino Linotype", 8.67f, FontStyle.Bold))
       using (SolidBrush bl = new SolidBrush(eCol))
-        g.DrawString(((int)Math.Round(frac * 100)).ToString(), p, bl, new RectangleF(x - 4, y, sz + 8, sz), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+      using (StringFormat mid = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+        g.DrawString(((int)Math.Round(frac * 100)).ToString(), p, bl, new RectangleF(x - 4, y, sz + 8, sz), mid);
 
     // The text column starts 6px right of the ring and stops 4px short of the chip's right edge.
     Rectangle txt = new Rectangle(x + sz + 6, r.Top, r.Right - (x + sz + 6) - 4, r.Height);
@@ -132,7 +133,7 @@ internal sealed partial class MuFrameForm : Form
       {
         // The caller's clip is saved and put back, so the halo clip does not leak into later band
         // painting.
-        Region clip = g.Clip;
+        using (Region clip = g.Clip)
         using (Region gemGlobe = new Region(path))
         using (GraphicsPath cover = new GraphicsPath())
         {
@@ -324,8 +325,8 @@ internal sealed partial class MuFrameForm : Form
     {
       using (Font lf = F("Palatino Linotype", 8.67f, FontStyle.Bold))
       using (SolidBrush lb = new SolidBrush(hot ? Teal : Gold))
-        g.DrawString(Fit(g, b.Label, lf, r.Width - 4, true), lf, lb, new RectangleF(r.Left, r.Bottom - Px(15), r.Width, Px(13)),
-          new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+      using (StringFormat mid = new StringFormat(StringFormatFlags.NoWrap) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+        g.DrawString(Fit(g, b.Label, lf, r.Width - 4, true), lf, lb, new RectangleF(r.Left, r.Bottom - Px(15), r.Width, Px(13)), mid);
     }
   }
 

@@ -8,9 +8,10 @@ internal sealed partial class MuFrameForm : Forms.Form
 {
     Bitmap Backdrop(int W,int H)
 	{
-        // Sizes are clamped to at least 1 because the Bitmap constructor rejects zero or negative
-        // dimensions, for example while the window is minimised.
-        Bitmap bmp=new Bitmap(Math.Max(1,W),Math.Max(1,H));
+        // Sizes are clamped to at least 1 because the Bitmap and gradient brush constructors reject
+        // zero or negative dimensions, for example while the window is minimised.
+        W=Math.Max(1,W);H=Math.Max(1,H);
+        Bitmap bmp=new Bitmap(W,H);
         using(Graphics g=Graphics.FromImage(bmp))
         {
             g.SmoothingMode=SmoothingMode.AntiAlias;
@@ -65,13 +66,13 @@ internal sealed partial class MuFrameForm : Forms.Form
                 {
                     using(LinearGradientBrush lg=new LinearGradientBrush(new Rectangle(0,10,10,20),Color.FromArgb(240,236,255),Color.FromArgb(170,150,220),90f))
                         using(SolidBrush sh=new SolidBrush(Color.FromArgb(160,0,0,8)))
+                        using(StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Far,LineAlignment=StringAlignment.Center},
+                            fr=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Near,LineAlignment=StringAlignment.Center})
                         {
-                            StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Far,LineAlignment=StringAlignment.Center};
                             // The left tagline is right-aligned so it ends 14px before the gem.
                             // The shadow copy is drawn first, offset by 1,1.
                             RectangleF rl=new RectangleF(0,-2,W/2-gs/2-14,TOP);RectangleF sl=rl;sl.Offset(1,1);
                             g.DrawString("E N T E R   T H E   E M P Y R E A N",f,sh,sl,fs);g.DrawString("E N T E R   T H E   E M P Y R E A N",f,lg,rl,fs);
-                            StringFormat fr=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Near,LineAlignment=StringAlignment.Center};
                             RectangleF rr=new RectangleF(W/2+gs/2+14,-2,W/2,TOP);RectangleF sr=rr;sr.Offset(1,1);
                             g.DrawString("Y O U R   N E X T   L E G E N D   A W A I T S",f,sh,sr,fr);g.DrawString("Y O U R   N E X T   L E G E N D   A W A I T S",f,lg,rr,fr);
                         }
@@ -125,7 +126,7 @@ internal sealed partial class MuFrameForm : Forms.Form
             // The first 24 bytes of the OZJ file are skipped, and the rest is decoded as an
             // ordinary image. The image is copied into a new Bitmap so it does not depend on the
             // stream after it is disposed.
-            using(MemoryStream ms=new MemoryStream(mat,24,mat.Length-24)) muBack=new Bitmap(Image.FromStream(ms));
+            using(MemoryStream ms=new MemoryStream(mat,24,mat.Length-24)) using(Image decoded=Image.FromStream(ms)) muBack=new Bitmap(decoded);
             muTop=OztLoad(Path.Combine(iface,"newui_msgbox_top.OZT"));
             muBottom=OztLoad(Path.Combine(iface,"newui_msgbox_bottom.OZT"));
             muBtn=OztLoad(Path.Combine(iface,"newui_btn_empty.OZT"));
@@ -171,7 +172,8 @@ internal sealed partial class MuFrameForm : Forms.Form
     // OZT), edges are slim gray/graphite grooves
     Bitmap BackdropV7(int W,int H)
 	{
-        Bitmap bmp=new Bitmap(Math.Max(1,W),Math.Max(1,H));
+        W=Math.Max(1,W);H=Math.Max(1,H);
+        Bitmap bmp=new Bitmap(W,H);
         using(Graphics g=Graphics.FromImage(bmp))
         {
             g.InterpolationMode=InterpolationMode.HighQualityBicubic;
@@ -209,8 +211,8 @@ internal sealed partial class MuFrameForm : Forms.Form
                 g.TextRenderingHint=System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                 using(Font f=F("Segoe UI Semibold",Compact?12f:15f,FontStyle.Regular))
                     using(SolidBrush brush=new SolidBrush(MuGold),shadow=new SolidBrush(Color.FromArgb(200,0,0,0)))
+                    using(StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center})
                     {
-                        StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center};
                         RectangleF rc=new RectangleF(0,0,W,TOP-Px(2f));RectangleF sc=rc;sc.Offset(1,1);
                         g.DrawString("Enter the Empyrean",f,shadow,sc,fs);g.DrawString("Enter the Empyrean",f,brush,rc,fs);
                         }
@@ -234,8 +236,8 @@ internal sealed partial class MuFrameForm : Forms.Form
         Art(g,muBtn,new Rectangle(108-cap,oy,cap,29),new RectangleF(r.Right-capW,r.Top,capW,r.Height));
         if(text!=null)using(Font f=F("Segoe UI",px,FontStyle.Regular))
             using(SolidBrush br=new SolidBrush(state==1?MuGold:MuWhite),bk=new SolidBrush(Color.FromArgb(220,0,0,0)))
+            using(StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center,Trimming=StringTrimming.None})
             {
-                StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center,Trimming=StringTrimming.None};
                 RectangleF rc=new RectangleF(r.Left,r.Top-1,r.Width,r.Height);RectangleF sc=rc;sc.Offset(1,1);
                 g.DrawString(text,f,bk,sc,fs);g.DrawString(text,f,br,rc,fs);
             }
@@ -244,8 +246,8 @@ internal sealed partial class MuFrameForm : Forms.Form
     {
         using(Font f=F(family,px,FontStyle.Regular))
             using(SolidBrush br=new SolidBrush(c),bk=new SolidBrush(Color.FromArgb(210,0,0,0)))
+            using(StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=center?StringAlignment.Center:StringAlignment.Near,Trimming=StringTrimming.EllipsisCharacter})
             {
-                StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=center?StringAlignment.Center:StringAlignment.Near,Trimming=StringTrimming.EllipsisCharacter};
                 g.DrawString(s,f,bk,new RectangleF(x+1,y+1,w,f.Height+2),fs);
                 g.DrawString(s,f,br,new RectangleF(x,y,w,f.Height+2),fs);
             }
@@ -269,7 +271,7 @@ internal sealed partial class MuFrameForm : Forms.Form
             // 1.25 to 80x40.
             float sc=Math.Max(r.Width/(float)img.Width,r.Height/(float)img.Height),dw=img.Width*sc,dh=img.Height*sc;
             g.InterpolationMode=InterpolationMode.HighQualityBicubic;g.DrawImage(img,r.Left+(r.Width-dw)/2,r.Top+(r.Height-dh)/2,dw,dh);
-            g.Clip=clip;
+            g.Clip=clip;clip.Dispose();
         }
         else if(gem!=null)g.DrawImage(gem,r.Left+r.Width/6,r.Top+r.Height/6,r.Width*2/3,r.Height*2/3);
         using(Pen p=new Pen(hot?MuGold:MuSlot,Math.Max(1f,S)))g.DrawRectangle(p,r.Left,r.Top,r.Width-1,r.Height-1);
@@ -294,8 +296,8 @@ internal sealed partial class MuFrameForm : Forms.Form
     {
         using(Font f=F(family,px,FontStyle.Regular))
             using(SolidBrush br=new SolidBrush(c),bk=new SolidBrush(Color.FromArgb(210,0,0,0)))
+            using(StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Far})
             {
-                StringFormat fs=new StringFormat(StringFormatFlags.NoWrap){Alignment=StringAlignment.Far};
                 g.DrawString(s,f,bk,new RectangleF(right-Px(200f)+1,y+1,Px(200f),f.Height+2),fs);
                 g.DrawString(s,f,br,new RectangleF(right-Px(200f),y,Px(200f),f.Height+2),fs);
             }

@@ -70,7 +70,7 @@ internal sealed partial class MuFrameForm : Form
                 ? new RectangleF(img.Width * .15f, 0, img.Width * .7f, img.Height * .7f)
                 : new RectangleF(0, 0, img.Width, img.Height);
             g.DrawImage(img, r, src, GraphicsUnit.Pixel);
-            g.Clip = saved;
+            g.Clip = saved; saved.Dispose();
         }
         else if (gem != null)
         {
@@ -115,7 +115,7 @@ internal sealed partial class MuFrameForm : Form
             {
                 ell.AddEllipse(rf.Left - rf.Width * .2f, rf.Top, rf.Width * 1.4f, rf.Height * 1.3f);
                 using (var glow = new PathGradientBrush(ell) { CenterColor = Color.FromArgb(120, SilverStyle ? Crystal : MMid), SurroundColors = new[] { Color.FromArgb(0, 0, 0, 0) } })
-                { var save = g.Clip; g.SetClip(box, CombineMode.Intersect); g.FillPath(glow, ell); g.Clip = save; }
+                { var save = g.Clip; g.SetClip(box, CombineMode.Intersect); g.FillPath(glow, ell); g.Clip = save; save.Dispose(); }
             }
         }
         using (var path = new GraphicsPath())
@@ -239,7 +239,7 @@ internal sealed partial class MuFrameForm : Form
                     ? new RectangleF(img.Width * .19f, img.Height * .08f, img.Width * .62f, img.Height * .62f)
                     : new RectangleF(img.Width * .06f, img.Height * .04f, img.Width * .88f, img.Height * .88f);
             g.DrawImage(img, r, src, GraphicsUnit.Pixel);
-            g.Clip = saved;
+            g.Clip = saved; saved.Dispose();
         }
         else if (gem != null)
         {

@@ -270,8 +270,8 @@ internal sealed partial class MuFrameForm : Form
         using (var f = F("Palatino Linotype", px, bold ? FontStyle.Bold : FontStyle.Regular))
         using (var shadow = new SolidBrush(Color.FromArgb(230, 0, 0, 0)))
         using (var grad = new LinearGradientBrush(new RectangleF(r.Left, r.Top, Math.Max(1, r.Width), Math.Max(2, f.Height)), Color.White, c, 90f))
+        using (var sfm = new StringFormat(StringFormatFlags.NoWrap) { Alignment = al, LineAlignment = StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter })
         {
-            var sfm = new StringFormat(StringFormatFlags.NoWrap) { Alignment = al, LineAlignment = StringAlignment.Near, Trimming = StringTrimming.EllipsisCharacter };
             // The shadow copy is offset 1 px right and 1.5 px down, then the coloured text is
             // drawn over it.
             var r2 = r; r2.Offset(1, 1.5f);
@@ -282,8 +282,10 @@ internal sealed partial class MuFrameForm : Form
 
     private Bitmap BackdropV8(int W, int H)
     {
-        // The size is at least 1×1, because a Bitmap cannot be created with zero width or height.
-        var bmp = new Bitmap(Math.Max(1, W), Math.Max(1, H));
+        // The size is at least 1×1, because a Bitmap or a gradient brush cannot be created with zero
+        // width or height.
+        W = Math.Max(1, W); H = Math.Max(1, H);
+        var bmp = new Bitmap(W, H);
         using (Graphics g = Graphics.FromImage(bmp))
         {
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -372,7 +374,8 @@ internal sealed partial class MuFrameForm : Form
         try
         {
             using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("DashLogo"))
-            using (var full = new Bitmap(Image.FromStream(s)))
+            using (var decoded = Image.FromStream(s))
+            using (var full = new Bitmap(decoded))
             {
                 var r = new Rectangle(12, 2, 386, 128);
                 var bmp = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);

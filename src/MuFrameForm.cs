@@ -456,7 +456,7 @@ internal sealed partial class MuFrameForm : Form {
       Size = new Size(cw + SIDE * 2, ch + TOP + BOTTOM);
       Hole();
       // A null backdrop makes the next paint rebuild it at the new size.
-      backdrop = null;
+      if (backdrop != null) backdrop.Dispose(); backdrop = null;
       MuFrame.Log(root, "frame: resize " + cw + "x" + ch);
       Invalidate();
     }

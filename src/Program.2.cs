@@ -209,9 +209,8 @@ public partial class Launcher : Window {
       TextBlock note = DT(compWarehouseNote ?? "Loading warehouse…", 11.5, DMut, false, 0);
       note.TextWrapping = TextWrapping.Wrap; note.TextTrimming = TextTrimming.None;
       col.Children.Add(Plate(note, 12));
-      // Returns only the note column, not the outer grid, because no overlay is needed without
-      // items.
-      return col;
+      // The outer grid is returned: the note column already belongs to it.
+      return outer;
     }
     // Only the main and expanded pages are drawn: pages are clamped to 1..2, so zero or negative
     // counts still show one page.

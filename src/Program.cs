@@ -209,6 +209,9 @@ public partial class Launcher : Window
         // Close during an update cancels it instead of orphaning the download.
         Closing += delegate(object o, CancelEventArgs e)
         {
+            // A close that the first handler already refused or turned into a hide leaves the
+            // update running.
+            if (e.Cancel) return;
             if (accountBusy) { e.Cancel = true; return; }
             // Cancellation is only requested here; the running update observes cancelSource and is
             // expected to clear busy when it winds down.
