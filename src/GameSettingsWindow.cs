@@ -232,10 +232,11 @@ public sealed class GameSettingsWindow : Window {
       note.Text = view==null ? "MU is running. Close it before changing and saving a size." : "MU window reports "+view+". Close MU to change settings."; return;
     }
     if (!string.IsNullOrEmpty(saveError)) { note.Foreground=Brush("#F1B4B1"); note.Text=saveError; return; }
-    if (!preview && !validSettings) { note.Text=resolution.Items.Count==0 ? "No supported sizes found. Keep your current settings." : "Use Repair to restore your game settings."; return; }
+    if (resolution.Items.Count==0) { note.Text="No supported sizes found. Keep your current settings."; return; }
+    if (!preview && !validSettings) { note.Text="Use Repair to restore your game settings."; return; }
     if (pendingSave) { note.Text="Saving your display choice..."; return; }
     if (!string.IsNullOrEmpty(savedMessage)) { note.Foreground=Brush("#85DBCB"); note.Text=savedMessage; return; }
-    if (!preview && resolution.SelectedIndex<0) { note.Text="Choose a size: the saved mode is no longer available."; return; }
+    if (resolution.SelectedIndex<0) { note.Text="Choose a size: the saved mode is no longer available."; return; }
     note.Text=(monitorText==null ? "" : "Your monitor: "+monitorText+". ")+"Choose a size. Changes save automatically and are reapplied before each launch.";
   }
   private async void CalibrateDisplay(object sender, RoutedEventArgs e) {
